@@ -36,6 +36,7 @@ namespace LanroRen
 
 		public enum ControlState: int {  
 			Idle, 
+			NodeSelected = Idle,
 			NodesCollapsing, 
 			NodesExpanding
 		}
@@ -135,6 +136,7 @@ namespace LanroRen
 		}
 		public enum HitTestEnum {
 			Empty, 
+			None = Empty,
 			Node, 
 			PlusMinus, 
 			ColorSwatch, 
