@@ -869,12 +869,12 @@ namespace LanroRen
 
         protected bool OnGlobalKeyDown(System.Windows.Forms.KeyEventArgs e)
         {
-            if (e.KeyValue == (int)Keys.F && e.Alt == false && e.Control == false && e.Shift == false)
+            if ((int)e.KeyCode == (int)Keys.F && e.Alt == false && e.Control == false && e.Shift == false)
             {
                 startFlowView(StartConfig.RootToParentBehavior);
                 return true;
             }
-            else if (e.KeyValue == (int)Keys.F && e.Alt == false && e.Control == false && e.Shift == true)
+            else if ((int)e.KeyCode == (int)Keys.F && e.Alt == false && e.Control == false && e.Shift == true)
             {
                 startFlowView(StartConfig.RootToSelected);
                 return true;
@@ -887,7 +887,7 @@ namespace LanroRen
 
             //- - - - - -- - - - - - -- - - - - -- - - - - -- - - - - -- - - - - -- - - - - -
 
-            if (e.KeyValue == (int)Keys.Delete)
+            if ((int)e.KeyCode == (int)Keys.Delete)
             {
                 if (m_selectedNodes.Count == 0)
                     return false;
@@ -920,20 +920,20 @@ namespace LanroRen
             }
 
             // zoom extents
-            if (e.KeyValue == (int)Keys.Z && e.Shift == true && e.Alt == false && e.Control == false)
+            if ((int)e.KeyCode == (int)Keys.Z && e.Shift == true && e.Alt == false && e.Control == false)
             {
                 ZoomExtentsAll(true);
                 e.Handled = true;
                 return true;
             }
-            else if (e.KeyValue == (int)Keys.Z && (e.Modifiers & Keys.Alt) != 0)
+            else if ((int)e.KeyCode == (int)Keys.Z && (e.Modifiers & Keys.Alt) != 0)
             {
                 ZoomExtentsSelected(true);
                 e.Handled = true;
                 return true;
             }
             // select all
-            if ((e.KeyValue == (int)Keys.A)
+            if (((int)e.KeyCode == (int)Keys.A)
                 && ((e.Modifiers & Keys.Control) != 0))
             {
                 this.SelectAll();

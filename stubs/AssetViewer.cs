@@ -258,7 +258,13 @@ namespace LanroRen
                 if (obj == null) Reconcile(child, ((Group)item).Items.ConvertAll(o => (object)o));
                 result.Add(child);
             }
-            foreach (AssetViewerTreeNode n in old) node.Nodes.Remove(n);
+            foreach (AssetViewerTreeNode n in old)
+            {
+                node.Nodes.Remove(n);
+                // A node that leaves the tree leaves the tree's selection too.
+                hkDataStore.Selection.TreeNodes.RemoveAll(t => t == n || n.IsParentOf(t as AssetViewerTreeNode));
+                if (TreeViewCharacters.SelectedNode == n || n.IsParentOf(TreeViewCharacters.SelectedNode)) TreeViewCharacters.SelectedNode = null;
+            }
             for (int i = 0; i < result.Count; i++)
             {
                 if (i < node.Nodes.Count && node.Nodes[i] == result[i]) continue;
@@ -291,7 +297,7 @@ namespace LanroRen
         void OnAfterSelect(object sender, TreeViewEventArgs e)
         {
             AssetViewerTreeNode node = e.Node as AssetViewerTreeNode;
-            if (TreeViewCharacters.Selecting || node == null) return;
+            if (TreeViewCharacters.Selecting || node == null || e.Action == TreeViewAction.Unknown) return;
             hkUndoSystem.BeginGroup("Select");
             hkDataStore.Selection.Clear();
             Selection_AddRef(node.RefMaker == null ? null : node.RefMaker.QuickDeref(0), node);

@@ -192,6 +192,7 @@ namespace LanroRen
     {
         static int s_depth;
         static bool s_enabled = true;
+        static bool s_ending;
 
         public static bool DoingUndo { get; private set; }
 
@@ -209,14 +210,19 @@ namespace LanroRen
 
         public static void BeginGroup(string name) { s_depth++; }
 
-        /// <summary>Ends a group; the outermost one tells the program with "EndOuterUndo".</summary>
+        /// <summary>
+        /// Ends a group; the outermost one tells the program with "EndOuterUndo". Groups that the
+        /// receivers of that message make are part of the step that sent it, and send it no more.
+        /// </summary>
         public static void EndGroup(string name)
         {
-            if (s_depth == 0) return;
-            if (--s_depth == 0) hkMessagePump.Send(null, "EndOuterUndo");
+            if (s_depth == 0 || --s_depth > 0 || s_ending) return;
+            s_ending = true;
+            try { hkMessagePump.Send(null, "EndOuterUndo"); }
+            finally { s_ending = false; }
         }
 
-        internal static void Reset() { s_depth = 0; s_enabled = true; DoingUndo = false; }
+        internal static void Reset() { s_depth = 0; s_enabled = true; s_ending = false; DoingUndo = false; }
     }
 
     public delegate object hkMessageReceiver(object sender, string message, object parm1, object parm2, object parm3);
