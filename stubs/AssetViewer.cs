@@ -151,6 +151,12 @@ namespace LanroRen
             TreeViewCharacters.AfterCollapse += delegate (object s, TreeViewEventArgs e) { OnExpandedOrCollapsed(e, CollapsedEvent); };
             Controls.Add(TreeViewCharacters);
             hkRefMakerBase.AnySlotChanged += OnSlotChanged;
+            hkSelection.TreeNodesOf = obj =>
+            {
+                List<AssetViewerTreeNode> shown;
+                m_shown.TryGetValue(obj, out shown);
+                return (shown ?? new List<AssetViewerTreeNode>()).FindAll(n => n.TreeView == TreeViewCharacters).ConvertAll(n => (TreeNode)n);
+            };
         }
 
         protected override void Dispose(bool disposing)
@@ -172,12 +178,13 @@ namespace LanroRen
 
         public TreeView GetCurrentTreeView() { return TreeViewCharacters; }
 
-        /// <summary>Shows a character at the end of the tree.</summary>
+        /// <summary>Shows a character, opened, at the end of the tree.</summary>
         public AssetViewerTreeNode AddCharacter(hkCharacter character)
         {
             AssetViewerTreeNode node = new AssetViewerTreeNode(character);
             BuildItem(node, character, true);
             TreeViewCharacters.Nodes.Add(node);
+            node.Expand();
             return node;
         }
 

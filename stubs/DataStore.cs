@@ -153,11 +153,19 @@ namespace LanroRen
             Selections.ClearRefs();
         }
 
+        /// <summary>The asset tree's nodes that show an object; the asset viewer sets it.</summary>
+        internal static Func<hkBaseNode, List<TreeNode>> TreeNodesOf;
+
+        /// <summary>Selects the objects, and the asset tree's nodes that show them.</summary>
         public void SelectFromScratch(List<hkBaseNode> nodes, object unused)
         {
             Clear();
             foreach (hkBaseNode n in nodes)
-                if (n != null) Selections.AddRef(n.ParentNodes);
+            {
+                if (n == null) continue;
+                if (TreeNodesOf != null) TreeNodes.AddRange(TreeNodesOf(n));
+                Selections.AddRef(n.ParentNodes);
+            }
         }
     }
 

@@ -36,15 +36,17 @@ namespace FlowViewTests
 
         protected static hkBaseNode Root() { return (hkBaseNode)Send("GetCurrentFVRoot"); }
 
-        /// <summary>The first tree node, in the asset tree or a given subtree, with the text.</summary>
+        /// <summary>The shallowest tree node, in the asset tree or a given subtree, with the text.</summary>
         protected AssetViewerTreeNode Node(string text, TreeNodeCollection nodes = null)
         {
-            foreach (AssetViewerTreeNode n in nodes ?? Form.AssetViewer.TreeViewCharacters.Nodes)
-            {
-                if (n.Text == text) return n;
-                AssetViewerTreeNode found = Node(text, n.Nodes);
-                if (found != null) return found;
-            }
+            System.Collections.Generic.Queue<TreeNodeCollection> queue = new System.Collections.Generic.Queue<TreeNodeCollection>();
+            queue.Enqueue(nodes ?? Form.AssetViewer.TreeViewCharacters.Nodes);
+            while (queue.Count > 0)
+                foreach (AssetViewerTreeNode n in queue.Dequeue())
+                {
+                    if (n.Text == text) return n;
+                    queue.Enqueue(n.Nodes);
+                }
             return null;
         }
 
@@ -88,28 +90,68 @@ namespace FlowViewTests
             return null;
         }
 
-        /// <summary>Where on screen a point of the node's tile is, given as fractions of its size.</summary>
-        protected Point ScreenPoint(AssetViewerTreeNode n, float fx = 0.5f, float fy = 0.5f)
+        /// <summary>
+        /// Where on screen a point of a horizontal tile is: its middle, or a layout distance from
+        /// its near end (from its far end when negative), halfway down.
+        /// </summary>
+        protected Point ScreenPoint(AssetViewerTreeNode n, float? along = null)
         {
             object info = n.Tag;
             float length = (float)info.GetType().GetField("NodeLength").GetValue(info);
             PointF p = Pos(n);
-            object[] args = { p.X + length * fx, p.Y + (int)Field(View, "m_nodeHeight") * fy, 0f, 0f };
+            float x = along == null ? length / 2 : along < 0 ? length + along.Value : along.Value;
+            object[] args = { p.X + x, p.Y + (int)Field(View, "m_nodeHeight") / 2f, 0f, 0f };
             Call(View, "TransformPointToScreen", args);
-            return new Point((int)(float)args[2], (int)(float)args[3]);
+            return new Point((int)Math.Round((float)args[2]), (int)Math.Round((float)args[3]));
+        }
+
+        protected void Mouse(string what, Point at, MouseButtons button = MouseButtons.Left, int clicks = 1, int delta = 0)
+        {
+            Call(View, "OnMouse" + what, new MouseEventArgs(button, clicks, at.X, at.Y, delta));
+        }
+
+        /// <summary>Holds modifier keys down, as the X keyboard records them, until disposed.</summary>
+        protected static IDisposable Hold(Keys modifiers)
+        {
+            Type x11 = typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUIX11");
+            object keyboard = x11.GetField("Keyboard", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            byte[] table = (byte[])Field(keyboard, "key_state_table");
+            int[] keys = { (modifiers & Keys.Shift) != 0 ? 0x10 : 0, (modifiers & Keys.Control) != 0 ? 0x11 : 0, (modifiers & Keys.Alt) != 0 ? 0x12 : 0 };
+            foreach (int k in keys) if (k != 0) table[k] |= 0x80;
+            return new Release(() => { foreach (int k in keys) if (k != 0) table[k] &= 0x7f; });
+        }
+
+        class Release : IDisposable
+        {
+            readonly Action m_action;
+            public Release(Action action) { m_action = action; }
+            public void Dispose() { m_action(); }
+        }
+
+        protected System.Collections.Generic.List<AssetViewerTreeNode> ViewSelection()
+        {
+            return (System.Collections.Generic.List<AssetViewerTreeNode>)Field(View, "m_selectedNodes");
+        }
+
+        protected static void Pump(int ms)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(ms);
+            while (DateTime.Now < end) { Application.DoEvents(); System.Threading.Thread.Sleep(5); }
         }
 
         /// <summary>Presses and releases a mouse button on the Flow View.</summary>
         protected void Click(Point at, MouseButtons button = MouseButtons.Left)
         {
-            Call(View, "OnMouseDown", new MouseEventArgs(button, 1, at.X, at.Y, 0));
-            Call(View, "OnMouseUp", new MouseEventArgs(button, 1, at.X, at.Y, 0));
+            Mouse("Down", at, button);
+            Mouse("Up", at, button);
         }
 
         protected static object Field(object target, string name)
         {
             return target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
         }
+
+        protected static float Zoom(hkFlowView view) { return (float)Field(view, "m_zoom"); }
 
         protected static object Call(object target, string method, params object[] args)
         {
