@@ -312,9 +312,12 @@ namespace LanroRen
             hkUndoSystem.EndGroup("Select");
         }
 
+        /// <summary>Only the user's own expanding and collapsing in the tree is reported.</summary>
         void OnExpandedOrCollapsed(TreeViewEventArgs e, EventHandler specific)
         {
-            if (e.Action == TreeViewAction.Unknown) return;
+            // Mono reports a click on the tree's plus as Unknown, like a call of Expand.
+            bool byMouse = MouseButtons != MouseButtons.None && TreeViewCharacters.ClientRectangle.Contains(TreeViewCharacters.PointToClient(MousePosition));
+            if (e.Action == TreeViewAction.Unknown && !byMouse) return;
             LastClickNode = e.Node as AssetViewerTreeNode;
             if (specific != null) specific(this, EventArgs.Empty);
             if (ExpandedOrCollapsedEvent != null) ExpandedOrCollapsedEvent(this, EventArgs.Empty);
