@@ -573,10 +573,9 @@ namespace LanroRen
             }
             else if (parent is hkICustomNode)
             {
-                // The walk starts at RefCount rather than RefCount - 1, so the first DerefObj call
-                // is one past the last entry; counting down lets RemoveRefAt drop entries without
-                // shifting the ones still to visit.
-                for (int count = child.ParentNodes.RefCount; count >= 0; count--)
+                // The walk starts at the last entry; counting down lets RemoveRefAt drop entries
+                // without shifting the ones still to visit.
+                for (int count = child.ParentNodes.RefCount - 1; count >= 0; count--)
                 {
                     hkICustomNode refer = child.ParentNodes.DerefObj(count) as hkICustomNode;
                     if (refer != null && refer == parent)
@@ -966,9 +965,9 @@ namespace LanroRen
         {
             if (oldchild != null)
             {
-                // Like the custom-node branch of the detach helper, this starts at RefCount and
-                // counts down, so removals at h never shift the indices still to be checked.
-                for (int h = oldchild.ParentNodes.RefCount; h >= 0; h--)
+                // Like the custom-node branch of the detach helper, this starts at the last entry
+                // and counts down, so removals at h never shift the indices still to be checked.
+                for (int h = oldchild.ParentNodes.RefCount - 1; h >= 0; h--)
                 {
                     hkICustomNode c = oldchild.ParentNodes.DerefObj(h) as hkICustomNode;
                     if (c != null && c == parent)

@@ -139,7 +139,8 @@ namespace LanroRen
     /// <summary>The program's selection: the selected objects, and the asset tree's nodes for them.</summary>
     public class hkSelection : hkRefObject
     {
-        public readonly hkRefMaker<hkBaseNode> Selections = new hkRefMaker<hkBaseNode>();
+        /// <summary>The selected objects; being selected is no use of an object.</summary>
+        public readonly hkRefMaker<hkBaseNode> Selections = hkRefMaker<hkBaseNode>.Weak(null);
         internal readonly List<TreeNode> TreeNodes = new List<TreeNode>();
 
         public hkSelection() { Selections.SetOwner(this); }

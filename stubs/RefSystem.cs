@@ -53,8 +53,8 @@ namespace LanroRen
         internal hkRefEntry(hkRefObject target) { Target = target; }
 
         public int RefCount { get { return Referrers.Count; } }
-        /// <summary>The owner of the i-th referencing slot, or null past the end.</summary>
-        public object DerefObj(int i) { return i >= 0 && i < Referrers.Count ? Referrers[i].Owner : null; }
+        /// <summary>The owner of the i-th referencing slot.</summary>
+        public object DerefObj(int i) { return Referrers[i].Owner; }
         /// <summary>Drops the i-th parent's reference to this object.</summary>
         public void RemoveRefAt(int i) { Referrers[i].RemoveTarget(Target); }
         /// <summary>Detaches the object from all of its parents.</summary>

@@ -146,6 +146,46 @@ namespace FlowViewTests
             Mouse("Up", at, button);
         }
 
+        /// <summary>
+        /// Once the Flow View's menu (a field) is showing, notes its items' texts, picks one and
+        /// closes it, as a click on the item does.
+        /// </summary>
+        protected System.Collections.Generic.List<string> WhenMenuShows(string menuField, int item)
+        {
+            System.Collections.Generic.List<string> texts = new System.Collections.Generic.List<string>();
+            Menu menu = (Menu)Field(View, menuField);
+            new System.Threading.Thread(() =>
+            {
+                System.Threading.Thread.Sleep(300);
+                View.BeginInvoke((Action)(() =>
+                {
+                    foreach (MenuItem i in menu.MenuItems) texts.Add(i.Text);
+                    menu.MenuItems[item].PerformClick();
+                    object tracker = typeof(Menu).GetField("tracker", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu);
+                    tracker.GetType().GetMethod("Deactivate", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(tracker, null);
+                }));
+            }).Start();
+            return texts;
+        }
+
+        /// <summary>Opens the view again with every node expanded.</summary>
+        protected void OpenExpanded()
+        {
+            hkDataStore.Config.SetValue("FlowView.ExpandAllOnOpen", true);
+            Send("ConfigLoaded");
+            Assert.True(Key(Keys.F));
+        }
+
+        /// <summary>Drags from the child's drag handle onto the parent.</summary>
+        protected void Wire(AssetViewerTreeNode child, AssetViewerTreeNode parent)
+        {
+            Point from = ScreenPoint(child, 1), to = ScreenPoint(parent);
+            Mouse("Down", from);
+            Mouse("Move", new Point(from.X + 8, from.Y + 8));
+            Mouse("Move", to);
+            Mouse("Up", to);
+        }
+
         protected static object Field(object target, string name)
         {
             return target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);

@@ -9,13 +9,6 @@ namespace FlowViewTests
     /// <summary>Jobs 3 Expand and collapse, 4 Navigate, 5 Select, 6 Tooltip, 7 Move and 16 Node menu.</summary>
     public class InteractionTests : HostTest
     {
-        void OpenExpanded()
-        {
-            hkDataStore.Config.SetValue("FlowView.ExpandAllOnOpen", true);
-            Send("ConfigLoaded");
-            Assert.True(Key(Keys.F));
-        }
-
         string HitAt(Point p)
         {
             object[] args = { (float)p.X, (float)p.Y, null };
