@@ -295,7 +295,7 @@ namespace LanroRen
 		}
 		protected void deleteScratchTrees() {
 			List<hkBaseNode> list = new List<hkBaseNode>();
-			for(int i = 1; i<m_flatListCache.Count-1;i++) {
+			for(int i = 1; i<m_flatListCache.Count;i++) {
 				List<AssetViewerTreeNode> flatSubList = m_flatListCache[i];
 				if(flatSubList.Count > 0) {
 					AssetViewerTreeNode rootNode = flatSubList[flatSubList.Count-1];

@@ -200,6 +200,8 @@ namespace LanroRen
         {
             SetAttributes("General.ReverseZoomDirection", new hkExposeToUserAttrib(),
                 new hkDescriptionAttrib("Reverses the direction of mouse zooming."), new hkDefaultAttrib(false));
+            SetAttributes("AutoRenameForm.PersistentlyRenameUsingAnims", new hkDefaultAttrib(true));
+            SetAttributes("AutoRenameForm.RenameClipNodes", new hkDefaultAttrib(true));
         }
 
         /// <summary>Registers a key; its default becomes its value unless it has one.</summary>

@@ -25,6 +25,16 @@ namespace LanroRen
             AcceptButton = ok;
             CancelButton = cancel;
         }
+
+        /// <summary>What was selected when the dialog closed with OK.</summary>
+        public readonly List<object> Chosen = new List<object>();
+
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
+            if (DialogResult == DialogResult.OK)
+                foreach (object o in List.SelectedItems) Chosen.Add(o);
+            base.OnFormClosed(e);
+        }
     }
 
     /// <summary>Lets the user pick animations of the project.</summary>
@@ -41,7 +51,7 @@ namespace LanroRen
         public List<hkAnimation> GetAnimSelection()
         {
             List<hkAnimation> list = new List<hkAnimation>();
-            foreach (object o in List.SelectedItems) list.Add((hkAnimation)o);
+            foreach (object o in Chosen) list.Add((hkAnimation)o);
             return list;
         }
 
@@ -109,8 +119,8 @@ namespace LanroRen
 
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
-            foreach (object o in List.SelectedItems) NewSelectionTargets.Add((hkSelectTarget)o);
             base.OnFormClosed(e);
+            foreach (object o in Chosen) NewSelectionTargets.Add((hkSelectTarget)o);
         }
     }
 }

@@ -27,7 +27,13 @@ namespace FlowViewTests
             Application.DoEvents();
         }
 
-        public void Dispose() { Form.Dispose(); }
+        readonly System.Collections.Generic.List<Timer> m_timers = new System.Collections.Generic.List<Timer>();
+
+        public void Dispose()
+        {
+            foreach (Timer t in m_timers) t.Dispose();
+            Form.Dispose();
+        }
 
         protected static object Send(string message, object parm1 = null, object parm2 = null, object parm3 = null)
         {
@@ -65,9 +71,10 @@ namespace FlowViewTests
         protected static bool Key(Keys key) { return Send("KeyDown", new KeyEventArgs(key)) is bool; }
 
         /// <summary>Answers the next modal dialog once it is open.</summary>
-        protected static void WhenDialogOpens(Action<Form> answer)
+        protected void WhenDialogOpens(Action<Form> answer)
         {
             Timer timer = new Timer { Interval = 50 };
+            m_timers.Add(timer);
             timer.Tick += delegate
             {
                 foreach (Form f in Application.OpenForms)
@@ -157,7 +164,7 @@ namespace FlowViewTests
             new System.Threading.Thread(() =>
             {
                 System.Threading.Thread.Sleep(300);
-                View.BeginInvoke((Action)(() =>
+                if (!View.IsDisposed) View.BeginInvoke((Action)(() =>
                 {
                     foreach (MenuItem i in menu.MenuItems) texts.Add(i.Text);
                     menu.MenuItems[item].PerformClick();
