@@ -111,8 +111,11 @@ namespace FlowViewExample
             AssetViewer.Dock = DockStyle.Fill;
             split.Panel1.Controls.Add(AssetViewer);
             hkLayoutManager.Slot = split.Panel2;
+            Button step = new Button { Text = "Step playback", Dock = DockStyle.Bottom };
+            step.Click += delegate { StepPlayback(); };
             Controls.Add(split);
             Controls.Add(LogBox);
+            Controls.Add(step);
             hkDataStore.Log.MessageAdded += delegate (string text) { LogBox.Items.Add(text); };
 
             Project = SampleProject.Build();
@@ -127,8 +130,26 @@ namespace FlowViewExample
         object OnMessage(object sender, string message, object parm1, object parm2, object parm3)
         {
             if (message == "ShowGraphView") hkLayoutManager.Attach(GraphView);
-            if (message == "GhostListToRenderInViewport") hkDataStore.Log.AddWarning("Viewport ghosts: " + string.Join(", ", (System.Collections.Generic.List<hkBaseNode>)parm1));
+            if (message == "GhostListToRenderInViewport") LogBox.Items.Add("Viewport ghosts: " + string.Join(", ", (System.Collections.Generic.List<hkBaseNode>)parm1));
             return null;
+        }
+
+        int m_playStep = -1;
+
+        /// <summary>As the host's playback does: the behaviour moves to its next state, through a transition.</summary>
+        public void StepPlayback()
+        {
+            hkBehaviorGraph graph = Project.Behavior;
+            int states = graph.States.RefCount, transitions = graph.Transitions.RefCount;
+            m_playStep = (m_playStep + 1) % (2 * states);
+            bool inTransition = m_playStep % 2 == 1;
+            graph.ActiveStateIdxCLI = inTransition ? -1 : m_playStep / 2;
+            graph.ActiveTransitionIdx = inTransition ? (m_playStep / 2) % transitions : -1;
+            hkDataStore.ViewportState = hkPlaybackControlModeEnum.CONTROL_PLAYBACK;
+            hkMessagePump.Send(this, "StateOrTransitionChanged",
+                new System.Collections.Generic.List<hkBehaviorGraph> { graph },
+                new System.Collections.Generic.List<hkState> { graph.States.QuickDeref(graph.ActiveStateIdxCLI) },
+                new System.Collections.Generic.List<hkTransition> { graph.Transitions.QuickDeref(graph.ActiveTransitionIdx) });
         }
 
         protected override void OnKeyDown(KeyEventArgs e)

@@ -280,6 +280,8 @@ namespace LanroRen
         /// </summary>
         private void drawLOD(AssetViewerTreeNode avtn, NodeInfo ni, Graphics g, bool wireRenderColor)
         {
+            hkIWireRenderColor ghost = avtn.RefMaker == null ? null : avtn.RefMaker.QuickDeref(0) as hkIWireRenderColor;
+            wireRenderColor |= ghost != null && ghost.WireRenderColorEnabled;
 
             Color color;
 

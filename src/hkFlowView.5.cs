@@ -19,17 +19,17 @@ namespace LanroRen
                 if (behavior.IsInTransitionCLI)
                 {
                     int i2 = behavior.GetActiveTransitionIdx();
-                    if (i2 > -1 && i2 < behavior.States.RefCount)
+                    if (i2 > -1 && i2 < behavior.Transitions.RefCount)
                     {
-                        m_allActiveItems[behavior] = behavior.States.Deref(i2);
+                        m_allActiveItems[behavior] = behavior.Transitions.Deref(i2);
                     }
                 }
                 else if (behavior.ActiveStateIdxCLI != -1)
                 {
                     int i = behavior.GetActiveStateIdx();
-                    if (i != -1 && i < behavior.Transitions.RefCount)
+                    if (i != -1 && i < behavior.States.RefCount)
                     {
-                        m_allActiveItems[behavior] = behavior.Transitions.Deref(i);
+                        m_allActiveItems[behavior] = behavior.States.Deref(i);
                     }
                 }
             }

@@ -6,7 +6,8 @@ using System.Windows.Forms;
 
 namespace LanroRen
 {
-    public enum hkPlaybackControlModeEnum { Stop, Play, CONTROL_SIMULATING }
+    /// <summary>The viewport's mode; its Play button runs the simulation.</summary>
+    public enum hkPlaybackControlModeEnum { CONTROL_STOPPED, CONTROL_PLAYBACK, CONTROL_SIMULATING, Play = CONTROL_SIMULATING }
 
     public static class hkDataStore
     {
@@ -31,7 +32,7 @@ namespace LanroRen
             Log = new hkLog();
             Selection = new hkSelection();
             Behaviors = new hkBehaviorRegistry();
-            ViewportState = hkPlaybackControlModeEnum.Stop;
+            ViewportState = hkPlaybackControlModeEnum.CONTROL_STOPPED;
         }
 
         /// <summary>Puts a new object into the file.</summary>
