@@ -27,6 +27,11 @@ namespace FlowViewTests
         {
             Bitmap shot = new Bitmap(View.Width, View.Height);
             View.DrawToBitmap(shot, new Rectangle(0, 0, View.Width, View.Height));
+            return Count(shot, color);
+        }
+
+        static int Count(Bitmap shot, Color color)
+        {
             int n = 0;
             for (int x = 0; x < shot.Width; x++)
                 for (int y = 0; y < shot.Height; y++)
@@ -76,11 +81,7 @@ namespace FlowViewTests
             Bitmap shot = new Bitmap(View.Width, View.Height);
             using (Graphics graphics = Graphics.FromImage(shot))
                 Call(View, "drawLOD", blend, blend.Tag, graphics, false);
-            int n = 0;
-            for (int x = 0; x < shot.Width; x++)
-                for (int y = 0; y < shot.Height; y++)
-                    if (shot.GetPixel(x, y).ToArgb() == color.ToArgb()) n++;
-            Assert.Equal(drawn, n > 100);
+            Assert.Equal(drawn, Count(shot, color) > 100);
         }
 
         static readonly Color Active = Color.DarkGreen, SelectedActive = Color.LimeGreen;
