@@ -43,17 +43,10 @@ namespace LanroRen
             return node;
         }
 
+        /// <summary>Creates an object of a class kind; clip generators are the kind asked for.</summary>
         public static object CreateObject(hkClassEnum classType, hkRefFile file, int unused)
         {
-            switch (classType)
-            {
-                case hkClassEnum.ClipGenerator: return CreateObject(typeof(hkClip), file, unused);
-                case hkClassEnum.hkbBlenderGenerator: return CreateObject(typeof(hkBlend), file, unused);
-                case hkClassEnum.hkbModifierGenerator: return CreateObject(typeof(hkModifierGenerator), file, unused);
-                case hkClassEnum.BehaviorGraph: return CreateObject(typeof(hkBehaviorGraph), file, unused);
-                case hkClassEnum.BSModifier: return CreateObject(typeof(hkModifier), file, unused);
-            }
-            return null;
+            return classType == hkClassEnum.ClipGenerator ? CreateObject(typeof(hkClip), file, unused) : null;
         }
 
         /// <summary>Creates an object of the type, named after it, in the file.</summary>

@@ -206,7 +206,6 @@ namespace LanroRen
 
         public static void Enable() { s_enabled = true; }
         public static void Enable(bool enabled) { s_enabled = enabled; }
-        public static bool Enabled { get { return s_enabled; } }
 
         public static void BeginGroup(string name) { s_depth++; }
 
