@@ -298,16 +298,9 @@ namespace CommonDialog
                 table.Controls.Add(new Label { Text = key.Substring(page.Length + 1), AutoSize = true });
                 table.Controls.Add(editor);
             }
-            Button ok = new Button { Text = "OK", DialogResult = DialogResult.OK };
-            Button cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
-            FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 34 };
-            buttons.Controls.Add(ok);
-            buttons.Controls.Add(cancel);
             Controls.Add(table);
-            Controls.Add(buttons);
+            hkListForm.AddOkCancel(this);
             Height = 80 + 30 * m_editors.Count;
-            AcceptButton = ok;
-            CancelButton = cancel;
         }
 
         /// <summary>The editor of one setting, by key.</summary>

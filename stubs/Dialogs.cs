@@ -15,15 +15,21 @@ namespace LanroRen
             Text = title;
             Width = 320;
             Height = 320;
+            Controls.Add(List);
+            AddOkCancel(this);
+        }
+
+        /// <summary>Gives a dialog its OK and Cancel buttons at the bottom.</summary>
+        public static void AddOkCancel(Form form)
+        {
             Button ok = new Button { Text = "OK", DialogResult = DialogResult.OK };
             Button cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
             FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 34 };
             buttons.Controls.Add(ok);
             buttons.Controls.Add(cancel);
-            Controls.Add(List);
-            Controls.Add(buttons);
-            AcceptButton = ok;
-            CancelButton = cancel;
+            form.Controls.Add(buttons);
+            form.AcceptButton = ok;
+            form.CancelButton = cancel;
         }
 
         /// <summary>What was selected when the dialog closed with OK.</summary>
