@@ -318,7 +318,13 @@ namespace LanroRen
             // Mono reports a click on the tree's plus as Unknown, like a call of Expand.
             bool byMouse = MouseButtons != MouseButtons.None && TreeViewCharacters.ClientRectangle.Contains(TreeViewCharacters.PointToClient(MousePosition));
             if (e.Action == TreeViewAction.Unknown && !byMouse) return;
-            LastClickNode = e.Node as AssetViewerTreeNode;
+            Report(e.Node as AssetViewerTreeNode, specific);
+        }
+
+        /// <summary>Tells the listeners of the user's own expanding or collapsing of the node.</summary>
+        void Report(AssetViewerTreeNode node, EventHandler specific)
+        {
+            LastClickNode = node;
             if (specific != null) specific(this, EventArgs.Empty);
             if (ExpandedOrCollapsedEvent != null) ExpandedOrCollapsedEvent(this, EventArgs.Empty);
         }
@@ -355,8 +361,8 @@ namespace LanroRen
         ContextMenuStrip Menu(List<AssetViewerTreeNode> nodes)
         {
             ContextMenuStrip menu = new ContextMenuStrip();
-            menu.Items.Add("Expand All", null, delegate { foreach (AssetViewerTreeNode n in nodes) n.ExpandAll(); });
-            menu.Items.Add("Collapse", null, delegate { foreach (AssetViewerTreeNode n in nodes) n.Collapse(); });
+            menu.Items.Add("Expand All", null, delegate { foreach (AssetViewerTreeNode n in nodes) { n.ExpandAll(); Report(n, ExpandAllEvent); } });
+            menu.Items.Add("Collapse", null, delegate { foreach (AssetViewerTreeNode n in nodes) { n.Collapse(); Report(n, CollapsedEvent); } });
             menu.Items.Add("Delete", null, delegate { foreach (AssetViewerTreeNode n in nodes) DeleteNode(n); });
             return menu;
         }

@@ -217,6 +217,16 @@ namespace FlowViewTests
             Assert.Equal(2, ViewSelection().Count);
             Assert.True(states.ContextMenuStrip.Visible);
             states.ContextMenuStrip.Close();
+
+            // Its Expand All and Collapse are followed by the view: the children unfold and fold back.
+            AssetViewerTreeNode moving = Node("Moving"), blend = Node("MoveBlend");
+            Click(ScreenPoint(states, -2));
+            Click(ScreenPoint(moving), MouseButtons.Right);
+            moving.ContextMenuStrip.Items[0].PerformClick();
+            Assert.True(Pos(Node("WalkClip")).X > Pos(blend).X && Pos(blend).X > Pos(moving).X);
+            moving.ContextMenuStrip.Items[1].PerformClick();
+            moving.ContextMenuStrip.Close();
+            Assert.Equal(Pos(moving), Pos(blend));
         }
 
         [Fact]
