@@ -341,7 +341,7 @@ namespace LanroRen
 			if(prevRoot == null) return;
 			hkUndoSystem.Disable();
             List<AssetViewerTreeNode> existingList = findInFlatListCache(prevRoot);
-			if(existingList != null) m_flatListCache.Remove(existingList);
+			if(existingList != null && existingList != m_flatListCache[0]) m_flatListCache.Remove(existingList);
 			computeLayout(m_rootNode);
 			List<AssetViewerTreeNode> flatList = new List<AssetViewerTreeNode>();
 			buildListFromTree(m_rootNode, flatList);

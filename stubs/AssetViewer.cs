@@ -102,7 +102,8 @@ namespace LanroRen
 
         public new AssetViewerTreeNode SelectedNode
         {
-            get { return m_selected; }
+            // The program's selection decides: no node once the selection no longer holds it.
+            get { return hkDataStore.Selection.TreeNodes.Contains(m_selected) ? m_selected : null; }
             set
             {
                 m_selected = value;
@@ -151,6 +152,13 @@ namespace LanroRen
             TreeViewCharacters.AfterCollapse += delegate (object s, TreeViewEventArgs e) { OnExpandedOrCollapsed(e, CollapsedEvent); };
             Controls.Add(TreeViewCharacters);
             hkRefMakerBase.AnySlotChanged += OnSlotChanged;
+            hkDataStore.ObjectDeleted += OnSlotChanged;
+            // Once a step of the program leaves the selected node out of its selection, the tree shows none.
+            hkMessagePump.AddReceiver(delegate (object sender, string message, object parm1, object parm2, object parm3)
+            {
+                if (message == "EndOuterUndo" && TreeViewCharacters.SelectedNode == null) TreeViewCharacters.SelectedNode = null;
+                return null;
+            });
             hkSelection.TreeNodesOf = obj =>
             {
                 List<AssetViewerTreeNode> shown;
@@ -162,6 +170,7 @@ namespace LanroRen
         protected override void Dispose(bool disposing)
         {
             hkRefMakerBase.AnySlotChanged -= OnSlotChanged;
+            hkDataStore.ObjectDeleted -= OnSlotChanged;
             base.Dispose(disposing);
         }
 

@@ -71,9 +71,16 @@ namespace LanroRen
             return state;
         }
 
-        /// <summary>Removes the object from the project: from its parents, its file, and its children.</summary>
+        /// <summary>Raised with each object deleted from the project.</summary>
+        public static event Action<object> ObjectDeleted;
+
+        /// <summary>
+        /// Removes the object from the project: from its parents, its file, and its children. It reads
+        /// "Unknown" from then on, as the Flow View takes a deleted object to read.
+        /// </summary>
         public static void DeleteObject(hkBaseNode node)
         {
+            node.Name = "Unknown";
             hkRefFile file = node.ParentFile.QuickDeref(0);
             if (file != null) file.Items.Remove(node);
             node.ParentFile.File = null;
@@ -82,6 +89,7 @@ namespace LanroRen
             foreach (hkRefMakerBase slot in new List<hkRefMakerBase>(node.Slots()))
                 while (slot.RefCount > 0) slot.RemoveAt(slot.RefCount - 1);
             global::AssetViewer.hkRefUtils.EndAutoDeleting();
+            if (ObjectDeleted != null) ObjectDeleted(node);
         }
 
         /// <summary>Removes one use of the child under the parent; a child left unused is deleted.</summary>

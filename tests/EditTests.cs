@@ -109,8 +109,9 @@ namespace FlowViewTests
         }
 
         [Fact]
-        public void Deleting_an_unwired_tree_asks_first_and_No_keeps_it()
+        public void Deleting_an_unwired_tree_asks_first_No_keeps_it_and_Yes_leaves_the_others()
         {
+            hkBaseNode other = Add("addModifierGeneratorToolStripMenuItem").RefMaker.QuickDeref(0);
             hkBaseNode blend = Add("addBlendToolStripMenuItem", Pick("Idle")).RefMaker.QuickDeref(0);
             Click(ScreenPoint(FlowNode(blend)));
             WhenDialogOpens(Answer(DialogResult.No));
@@ -121,7 +122,10 @@ namespace FlowViewTests
             WhenDialogOpens(Answer(DialogResult.Yes));
             Assert.True(Key(Keys.Delete));
             Assert.DoesNotContain(blend, Project.File.Items);
-            Assert.False(View.UnwiredNodesExist());
+            Assert.Null(FlowNode(blend));
+            Assert.Contains(other, Project.File.Items);
+            Assert.NotNull(FlowNode(other));
+            Assert.Same(Project.Behavior, Root());
         }
 
         [Fact]
