@@ -129,7 +129,11 @@ namespace FlowViewExample
 
         object OnMessage(object sender, string message, object parm1, object parm2, object parm3)
         {
-            if (message == "ShowGraphView") hkLayoutManager.Attach(GraphView);
+            if (message == "ShowGraphView")
+            {
+                hkLayoutManager.Attach(GraphView);
+                AssetViewer.TreeViewCharacters.Focus();  // the window, not the Flow View taken out of it, gets the keys
+            }
             if (message == "GhostListToRenderInViewport") LogBox.Items.Add("Viewport ghosts: " + string.Join(", ", (System.Collections.Generic.List<hkBaseNode>)parm1));
             return null;
         }
