@@ -148,6 +148,7 @@ namespace LanroRen
             TreeViewCharacters.HideSelection = false;
             TreeViewCharacters.ImageList = imageListAll;
             TreeViewCharacters.AfterSelect += OnAfterSelect;
+            TreeViewCharacters.ItemDrag += OnItemDrag;
             TreeViewCharacters.AfterExpand += delegate (object s, TreeViewEventArgs e) { OnExpandedOrCollapsed(e, ExpandedEvent); };
             TreeViewCharacters.AfterCollapse += delegate (object s, TreeViewEventArgs e) { OnExpandedOrCollapsed(e, CollapsedEvent); };
             Controls.Add(TreeViewCharacters);
@@ -319,6 +320,14 @@ namespace LanroRen
             Selection_AddRef(node.RefMaker == null ? null : node.RefMaker.QuickDeref(0), node);
             hkMessagePump.Send(this, "SelectionChange");
             hkUndoSystem.EndGroup("Select");
+        }
+
+        /// <summary>An animation dragged out of the tree carries its ref maker, which the Flow View takes.</summary>
+        void OnItemDrag(object sender, ItemDragEventArgs e)
+        {
+            AssetViewerTreeNode node = e.Item as AssetViewerTreeNode;
+            if (node != null && node.RefMaker != null && node.RefMaker.QuickDeref(0) is hkAnimation)
+                TreeViewCharacters.DoDragDrop(node.RefMaker, DragDropEffects.Copy);
         }
 
         /// <summary>Only the user's own expanding and collapsing in the tree is reported.</summary>
