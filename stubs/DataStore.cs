@@ -72,7 +72,7 @@ namespace LanroRen
         }
 
         /// <summary>Raised with each object deleted from the project.</summary>
-        public static event Action<object> ObjectDeleted;
+        internal static event Action<object> ObjectDeleted;
 
         /// <summary>
         /// Removes the object from the project: from its parents, its file, and its children. It reads
