@@ -18,6 +18,12 @@ namespace FlowViewExample
         public int Priority { get; set; }
     }
 
+    /// <summary>A modifier of the project's own kind, not one of the host's built-in modifiers.</summary>
+    public class ScriptedModifier : hkBaseNode, hkIModifierCLI
+    {
+        public ScriptedModifier(string name) : base(hkClassEnum.None, name) { }
+    }
+
     /// <summary>The example's project.</summary>
     public class SampleProject
     {
@@ -76,6 +82,7 @@ namespace FlowViewExample
             p.ModGen.AssignModifier(Add(p.File, new hkModifier("LeanModifier")));
             p.ModGen.AssignGenerator(p.Clip("LeanClip", p.Walk));
             p.ModifiedState = p.State(p.Behavior, "Leaning", p.ModGen);
+            Add(p.File, new ScriptedModifier("LookAtModifier"));  // in the file, wired nowhere
 
             p.Custom = Add(p.File, new hkCustomNode("Selector", new hkbSelectorCLI()));
             ((hkIRefBase)p.Custom.CustomNodeParmList.Values[0]).AddRef(p.Clip("DefaultClip", p.Idle).ParentNodes);

@@ -87,10 +87,9 @@ namespace LanroRen
 
                     if (xScreen2 - xScreen < k_minNodeSize)
                     {
-                        // This exits the whole method rather than skipping the tile, so every
-                        // remaining tile and list in this paint is left undrawn once one tile is
-                        // narrower on screen than k_minNodeSize.
-                        return;
+                        // A tile narrower on screen than k_minNodeSize is skipped; the remaining
+                        // tiles and lists are still drawn.
+                        continue;
                     }
 
                     if ((avtn.Parent != null) && (avtn != m_rootNode))
@@ -517,11 +516,11 @@ namespace LanroRen
                     height = 1;
                 }
                 var rt = new RectangleF(x, y, width, height);
+                g.FillRectangle(fillColor, rt);
                 if (borderColor != null)
                 {
                     g.DrawRectangle(borderColor, rt.X, rt.Y, rt.Width, rt.Height);
                 }
-                g.FillRectangle(fillColor, rt);
                 return;
             }
 

@@ -496,7 +496,7 @@ namespace LanroRen
             float len = screenSpace ? LengthToScreen(6) : 6;
             switch (GetNodeOrientation(m_layout, vertical))
             {
-            case NodeOrientation.RightToLeft: CalcWidgetPosition( len, vertical, x1, y1, x2, y2, out x, out y); break;
+            case NodeOrientation.RightToLeft: CalcWidgetPosition(-len, vertical, x1, y1, x2, y2, out x, out y); break;
             case NodeOrientation.TopToBottom: CalcWidgetPosition( len, vertical, x1, y1, x2, y2, out x, out y); break;
             case NodeOrientation.BottomToTop: CalcWidgetPosition(-len, vertical, x1, y1, x2, y2, out x, out y); break;
             case NodeOrientation.LeftToRight:

@@ -249,7 +249,8 @@ namespace LanroRen
         {
             if (!(Control.ModifierKeys == Keys.Control)
                     && !(Control.ModifierKeys == Keys.Shift)
-                    && !(Control.ModifierKeys == Keys.Alt))
+                    && !(Control.ModifierKeys == Keys.Alt)
+                    && !(Control.ModifierKeys == (Keys.Shift | Keys.Alt)))
             {
                 clearSelectedNodes();
             }

@@ -622,7 +622,7 @@ namespace LanroRen
                     hkBaseNode child = node.RefMaker.QuickDeref(0);
 
                     // If it's unwired, its already removed from the flat list when unparented
-                    if (node.Parent == null && child.ClassType != hkClassEnum.hkbStateMachine)
+                    if (node.Parent == null && (child == null || child.ClassType != hkClassEnum.hkbStateMachine))
                     {
                         // If it's not in the project, delete it
                         if (child != null && child.ParentNodes.RefCount == 0)
@@ -642,7 +642,7 @@ namespace LanroRen
                     else
                     {
                         // If deleting a state, just delete the object
-                        if (child.ClassType == hkClassEnum.hkbStateMachine)
+                        if (child != null && child.ClassType == hkClassEnum.hkbStateMachine)
                         {
                             hkDataStore.DeleteObject(child);
                         }
@@ -992,6 +992,7 @@ namespace LanroRen
             {
                 selectedAnims = choose.GetAnimSelection();
             }
+            choose.Dispose();
 
             return selectedAnims;
         }

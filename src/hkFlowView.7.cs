@@ -287,6 +287,7 @@ namespace LanroRen
                 createScratchTree(behavior, x, y);
                 hkUndoSystem.EndGroup("Add Behavior Node");
             }
+            animationForm.Dispose();
         }
 
         private void addUnwiredModifierFromPrompt(int x, int y)
@@ -297,7 +298,8 @@ namespace LanroRen
             hkSelectObjectsForm addModifierForm = new hkSelectObjectsForm(kAddModifier, false, false, true, hkClassEnum.BSModifier, GetFileFromRootNode());
 
             // Enumerate all classes that extend hkModifier and/or hkModifierCLI.
-            GetFileFromRootNode().LooselyEnumItems(typeof(hkIModifierCLI), "");
+            List<hkIRefFileItem> customModifiers = GetFileFromRootNode().LooselyEnumItems(typeof(hkIModifierCLI), "");
+            hkSelectObjectsForm.AppendList(addModifierForm.TargetList, customModifiers);
 
             // Check for circular dependencies that may occur if we are adding to the middle of the tree. 
             addModifierForm.IgnoreList = hkSelectObjectsForm.GetCircularDependencies(m_rootNode.RefMaker.QuickDeref(0), addModifierForm.TargetList);
@@ -311,6 +313,7 @@ namespace LanroRen
             {
                 createScratchTree(addModifierForm.NewSelectionTargets[0].OwnerObj as hkBaseNode, x, y);
             }
+            addModifierForm.Dispose();
             hkUndoSystem.EndGroup("Add Unwired Modifier Node");
         }
         
@@ -342,6 +345,7 @@ namespace LanroRen
                 
                 createScratchTree(addModifierForm.NewSelectionTargets[0].OwnerObj as hkBaseNode, x, y);
             }
+            addModifierForm.Dispose();
             hkUndoSystem.EndGroup("Add Generator Node Scratch Tree");
         }
 

@@ -630,7 +630,7 @@ namespace LanroRen
                 }
 
                 AssetViewerTreeNode grandParent = parent.Parent;
-                if (grandParent.IsSelectable())
+                if (grandParent != null && grandParent.IsSelectable())
                 {
                     selectNode(grandParent);
                 }

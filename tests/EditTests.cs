@@ -73,9 +73,10 @@ namespace FlowViewTests
         {
             Assert.Same(Project.Custom, Add("addCustomGeneratorToolStripMenuItem", Pick("Selector")).RefMaker.QuickDeref(0));
             Assert.Equal("LeanModifier", Add("addModifierToolStripMenuItem", Pick("LeanModifier")).Text);
+            Assert.Equal("LookAtModifier", Add("addModifierToolStripMenuItem", Pick("LookAtModifier")).Text);  // a custom modifier
             hkBaseNode modGen = Add("addModifierGeneratorToolStripMenuItem").RefMaker.QuickDeref(0);
             Assert.IsType<hkModifierGenerator>(modGen);
-            Assert.Equal(4, ((System.Collections.Generic.List<AssetViewerTreeNode>)Call(View, "getRootNodes")).Count);
+            Assert.Equal(5, ((System.Collections.Generic.List<AssetViewerTreeNode>)Call(View, "getRootNodes")).Count);
         }
 
         [Fact]

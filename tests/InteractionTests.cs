@@ -80,6 +80,23 @@ namespace FlowViewTests
         }
 
         [Fact]
+        public void Zoomed_out_past_the_narrow_tiles_the_wider_root_is_still_drawn()
+        {
+            hkDataStore.Config.SetValue("FlowView.Layout", "TopBottom");   // States and Transitions stand upright, m_nodeHeight wide
+            Send("ConfigEdited");
+            Point p = ScreenPoint(Node("Locomotion"));
+            while (Zoom(View) * (int)Field(View, "m_nodeHeight") >= 0.2f) Mouse("Wheel", p, MouseButtons.None, 0, -1000);
+
+            Bitmap shot = new Bitmap(View.Width, View.Height);
+            View.DrawToBitmap(shot, new Rectangle(0, 0, View.Width, View.Height));
+            int background = shot.GetPixel(View.Width - 2, View.Height - 2).ToArgb(), drawn = 0;
+            for (int x = 0; x < shot.Width; x++)
+                for (int y = 50; y < shot.Height; y++)
+                    if (shot.GetPixel(x, y).ToArgb() != background) drawn++;
+            Assert.True(drawn > 0);
+        }
+
+        [Fact]
         public void Zoom_extents_frames_every_tree_and_zoom_extents_selected_the_selection()
         {
             OpenExpanded();
@@ -133,16 +150,27 @@ namespace FlowViewTests
         public void Rubber_band_and_ctrl_A_select_many()
         {
             Point from = new Point(3, 50), to = new Point(View.Width - 3, View.Height - 3);
-            Mouse("Down", from);
-            Mouse("Move", new Point(from.X + 20, from.Y + 20));
-            Mouse("Move", to);
-            Mouse("Up", to);
+            void Band(Point end)
+            {
+                Mouse("Down", from);
+                Mouse("Move", new Point(from.X + 20, from.Y + 20));
+                Mouse("Move", end);
+                Mouse("Up", end);
+            }
+            Band(to);
             Assert.Equal(3, ViewSelection().Count);
             Assert.Equal(new hkBaseNode[] { Project.Behavior }, hkDataStore.Selection.Selections.DerefAllToList());
 
             Assert.True(Key(Keys.A | Keys.Control));
             Assert.True(ViewSelection().Count > 10);
             Assert.Equal(ViewSelection().FindAll(n => n.RefMaker != null).Count, hkDataStore.Selection.Selections.RefCount);
+
+            // Shift+Alt takes what the band covers, here the root, out of the selection and keeps the rest.
+            int all = ViewSelection().Count;
+            Point rootEnd = ScreenPoint(Node("Locomotion"), -1);
+            using (Hold(Keys.Shift | Keys.Alt)) Band(new Point(rootEnd.X + 3, rootEnd.Y + 30));
+            Assert.Equal(all - 1, ViewSelection().Count);
+            Assert.DoesNotContain(Node("Locomotion"), ViewSelection());
         }
 
         [Fact]
