@@ -241,7 +241,7 @@ namespace LanroRen
 		AssetViewerTreeNode getSelectedNode(float x, float y) {
 			foreach(List<AssetViewerTreeNode> flatSubList in m_flatListCache) {
 				foreach(AssetViewerTreeNode curAvTn in flatSubList) {
-					if((int)HitTestNode(curAvTn, x, y) != 0) return (curAvTn);
+					if(HitTestNode(curAvTn, x, y) != HitTestEnum.Empty) return (curAvTn);
 				}
 			}
 			return null;
@@ -399,7 +399,7 @@ namespace LanroRen
 			foreach(List<AssetViewerTreeNode> flatSubList in m_flatListCache) {
 				for(int i = flatSubList.Count-1;i>-1;i--) {
 					AssetViewerTreeNode curAvTn = flatSubList[i];
-					if((int)HitTestNode(curAvTn, mouseX, mouseY) != 0) {
+					if(HitTestNode(curAvTn, mouseX, mouseY) != HitTestEnum.Empty) {
 						hitNode = curAvTn;
 						m_toolTip.m_active = true;
 						m_toolTip.m_text = curAvTn.Text;

@@ -340,7 +340,7 @@ namespace LanroRen
         //  true if the mouse moved beyond a small threshold from orig position
         public bool MouseMoved(MouseEventArgs e)
         {                       
-            return ((m_origMouseX - e.X)*(m_origMouseX - e.X) + (m_origMouseY - e.Y)*(m_origMouseY - e.Y) > 16);              
+            return ((m_origMouseX - e.X)*(m_origMouseX - e.X) + (m_origMouseY - e.Y)*(m_origMouseY - e.Y) > kMouseMoveDeadZone);              
         }
 
         private void OnHoverTimer(Object obj, EventArgs ea)

@@ -863,7 +863,7 @@ namespace LanroRen {
             // Sub-areas are tested from smallest to largest: plus/minus with radius 1, colour
             // swatch with 2, then drag area with 3. A click near both goes to the smaller target.
             float sx, sy;
-            float r = 1;
+            float r = s_plusMinusRadius;
             getTilePlusMinusPosition(flip, x1, y1, x2, y2, out sx, out sy, false);
             if (PointInRect(x, y, sx - r, sy - r, sx + r, sy + r)) {
                 return HitTestEnum.PlusMinus;
@@ -875,7 +875,7 @@ namespace LanroRen {
             }
             hkIWireRenderColor ghostNode = node as hkIWireRenderColor;
             if (ghostNode != null) {
-                r = 2;
+                r = k_colorPickerRadius;
                 getTileColorPickerPosition(flip, x1, y1, x2, y2, out sx, out sy, false);
                 if (PointInRect(x, y, sx - r, sy - r, sx + r, sy + r)) {
                     return HitTestEnum.ColorSwatch;
@@ -884,7 +884,7 @@ namespace LanroRen {
 
             // Clip generators have no drag area
             if (avtn.classType != hkClassEnum.hkbClipGenerator) {
-                r = 3;
+                r = k_whiteDragRegionRadius;
                 getWhiteDragRegionPosition(flip, x1, y1, x2, y2, out sx, out sy, false);
                 if (PointInRect(x, y, sx - r, sy - r, sx + r, sy + r)) {
                     return HitTestEnum.DragArea;

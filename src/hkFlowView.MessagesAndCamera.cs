@@ -399,16 +399,16 @@ namespace LanroRen
 
         private void getTilePlusMinusPosition(bool vertical, float x1, float y1, float x2, float y2, out float x, out float y, bool screenSpace)
         {
-            float ghostSize = screenSpace ? LengthToScreen(2) : 2;
+            float offset = screenSpace ? LengthToScreen(s_plusMinusEdgeOffset) : s_plusMinusEdgeOffset;
             switch (GetNodeOrientation(m_layout, vertical))
             {
             // The sign of the offset picks which end of the tile the widget sits at for each
             // orientation.
-            case NodeOrientation.RightToLeft: CalcWidgetPosition( ghostSize, vertical, x1, y1, x2, y2, out x, out y); break;
-            case NodeOrientation.TopToBottom: CalcWidgetPosition(-ghostSize, vertical, x1, y1, x2, y2, out x, out y); break;
-            case NodeOrientation.BottomToTop: CalcWidgetPosition( ghostSize, vertical, x1, y1, x2, y2, out x, out y); break;
+            case NodeOrientation.RightToLeft: CalcWidgetPosition( offset, vertical, x1, y1, x2, y2, out x, out y); break;
+            case NodeOrientation.TopToBottom: CalcWidgetPosition(-offset, vertical, x1, y1, x2, y2, out x, out y); break;
+            case NodeOrientation.BottomToTop: CalcWidgetPosition( offset, vertical, x1, y1, x2, y2, out x, out y); break;
             case NodeOrientation.LeftToRight:
-            default: CalcWidgetPosition(-ghostSize, vertical, x1, y1, x2, y2, out x, out y); break;
+            default: CalcWidgetPosition(-offset, vertical, x1, y1, x2, y2, out x, out y); break;
             }
         }
         // draw plus/minus squares to expand/collapse node
@@ -428,7 +428,7 @@ namespace LanroRen
 
                 getTilePlusMinusPosition(vertical, xScreen, yScreen, xScreen2, yScreen2, out x, out y, true);
 
-                float width = LengthToScreen(1);
+                float width = LengthToScreen(s_plusMinusRadius);
 
                 g.DrawLine(m_blackPen, x - width, y, x + width, y);
                 // A vertical stroke turns the minus into a plus. State machines always show the
@@ -446,7 +446,7 @@ namespace LanroRen
 
         private void getWhiteDragRegionPosition(bool vertical, float x1, float y1, float x2, float y2, out float x, out float y, bool screenSpace)
         {
-            float len = screenSpace ? LengthToScreen(1) : 1;
+            float len = screenSpace ? LengthToScreen(k_whiteDragRegionEdgeOffset) : k_whiteDragRegionEdgeOffset;
             switch (GetNodeOrientation(m_layout, vertical))
             {
             case NodeOrientation.RightToLeft: CalcWidgetPosition(-len, vertical, x1, y1, x2, y2, out x, out y); break;
@@ -563,7 +563,7 @@ namespace LanroRen
 
             // Offsets are in world units. Half the screen size divided by the zoom, minus the box
             // centre, puts the centre of the box in the middle of the view.
-            offsetX = (this.Width - 0) * 0.5f / zoom - center.X;
+            offsetX = (this.Width - k_canvasXOrigin) * 0.5f / zoom - center.X;
             offsetY = (this.Height-k_canvasYOrigin) * 0.5f / zoom - center.Y;
         }
 
@@ -824,7 +824,7 @@ namespace LanroRen
 
         private BBox GetCurrentBBox()
         {
-            float x0 = 0;
+            float x0 = k_canvasXOrigin;
             float y0 = k_canvasYOrigin;
             float x1 = Width;
             float y1 = Height;
@@ -842,7 +842,7 @@ namespace LanroRen
             boundingBoxToZoom(box, out m_zoom);
             boundingBoxToOffsets(box, m_zoom, out m_offsetX, out m_offsetY);
 
-            m_offsetX += 0 / m_zoom;
+            m_offsetX += k_canvasXOrigin / m_zoom;
             m_offsetY += k_canvasYOrigin / m_zoom;
 
             Refresh();
@@ -857,7 +857,7 @@ namespace LanroRen
             boundingBoxToZoom(box, out m_zoom);
             boundingBoxToOffsets(box, m_zoom, out m_offsetX, out m_offsetY);
 
-            m_offsetX += 0 / m_zoom;
+            m_offsetX += k_canvasXOrigin / m_zoom;
             // Shifts the view down by the canvas Y origin so content is centred below the strip
             // reserved at the top of the control.
             m_offsetY += k_canvasYOrigin / m_zoom;
@@ -900,7 +900,7 @@ namespace LanroRen
                 boundingBoxToZoom(temp, out m_zoom);
                 boundingBoxToOffsets(temp, m_zoom, out m_offsetX, out m_offsetY);
                 
-                m_offsetX += 0 / m_zoom;
+                m_offsetX += k_canvasXOrigin / m_zoom;
                 m_offsetY += k_canvasYOrigin / m_zoom;
 
                 Thread.Sleep(1);

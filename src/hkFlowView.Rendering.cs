@@ -963,7 +963,7 @@ namespace LanroRen
         /// </summary>
         private void getTileColorPickerPosition(bool vertical, float x1, float y1, float x2, float y2, out float x, out float y, bool screenSpace)
         {
-            float colorWidgetOffsetChange = 6.0f;
+            float colorWidgetOffsetChange = k_colorPickerEdgeOffset;
             if (screenSpace)
             {
                 colorWidgetOffsetChange = LengthToScreen(colorWidgetOffsetChange);

@@ -157,7 +157,7 @@ namespace LanroRen
 		private static readonly SolidBrush k_backGroundBrush = new SolidBrush(Color.FromArgb(138, 138, 150));
 		private static readonly SolidBrush k_transparentSelectionBrush = new SolidBrush(Color.FromArgb(150, 0, 0, 255));
 
-		private static Font k_standardFont = new Font("Arial", 3.3f);
+		private static Font k_standardFont = new Font(k_arial, 3.3f);
 
         static float s_placeNodeAtTopIf = 150;
 		static float s_minNodeWidth = 40;  

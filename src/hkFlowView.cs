@@ -92,7 +92,7 @@ namespace LanroRen
         SolidBrush m_nodeShadowBrush = new SolidBrush(Color.FromArgb(80, 80, 90));
 
         float m_zoom = 1.0f;
-        Font m_textFont = new Font("Arial", 12);
+        Font m_textFont = new Font(k_arial, 12);
 
         private Point? m_lineP2 = null;
 
@@ -135,10 +135,7 @@ namespace LanroRen
         private const float k_titleBarHeight = 17;
         private const float k_buttonBarHeight = 29;
         private const float k_canvasXOrigin = 0;
-        /// <summary>
-        /// Equals k_titleBarHeight plus k_buttonBarHeight: 17 + 29 = 46.
-        /// </summary>
-        private const float k_canvasYOrigin = 46;
+        private const float k_canvasYOrigin = k_titleBarHeight + k_buttonBarHeight;
 
         protected hkRefMaker<hkSelection> m_selectionRef = new hkRefMaker<hkSelection>();
         protected hkRefMaker<hkBehaviorGraph> m_characterRef = new hkRefMaker<hkBehaviorGraph>();
@@ -417,7 +414,7 @@ namespace LanroRen
             // The bounds start inverted (huge minimum, negative maximum), so the first GrowUnion
             // takes that node's box as it is. If no node contributes, the box stays inverted and
             // no zoom is applied.
-            BBox bounds = new BBox(2147483647f, 2147483647f, -2147483647f, -2147483647f);
+            BBox bounds = new BBox(int.MaxValue, int.MaxValue, -int.MaxValue, -int.MaxValue);
             // With nothing selected, the view is framed on the root nodes instead of the
             // selection.
             List<AssetViewerTreeNode> nodes = m_selectedNodes.Count == 0 ? getRootNodes() : m_selectedNodes;
