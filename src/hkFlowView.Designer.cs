@@ -248,7 +248,7 @@ namespace LanroRen
 		}
 		private List<AssetViewerTreeNode> findInFlatListCache(AssetViewerTreeNode rootNode) {
 			foreach(List<AssetViewerTreeNode> list in m_flatListCache) {
-				if((object)list[list.Count-1]==(object)rootNode) return list;
+				if(list[list.Count-1] == rootNode) return list;
 			}
 			return null;
 		}
@@ -275,9 +275,9 @@ namespace LanroRen
 			return createScratchTreeLogicCoords(baseNode, testX, testY);
 		}
 		AssetViewerTreeNode createScratchTreeLogicCoords(hkBaseNode baseNode, float x, float y) {
-			AssetViewerTreeNode rootScratchNode = new AssetViewerTreeNode((hkIRefFileItem)baseNode);
+			AssetViewerTreeNode rootScratchNode = new AssetViewerTreeNode(baseNode);
 			rootScratchNode.avTv = this.m_assetViewer.TreeViewCharacters;
-			m_assetViewer.BuildItem(rootScratchNode, (hkIRefFileItem)baseNode, true);
+			m_assetViewer.BuildItem(rootScratchNode, baseNode, true);
 			return createScratchTree(rootScratchNode, x, y);
 		}
 		AssetViewerTreeNode createScratchTree(AssetViewerTreeNode assetTreeRoot, float x, float y) {
@@ -318,7 +318,7 @@ namespace LanroRen
 		private bool NodeExistsInFlowView(AssetViewerTreeNode avNode) {
 			foreach(List<AssetViewerTreeNode> flatSubList in m_flatListCache) {
 				foreach(AssetViewerTreeNode curAvTn in flatSubList) {
-					if((object)avNode == (object)curAvTn) return true;
+					if(avNode == curAvTn) return true;
 				}
 			}
 			return false;
@@ -459,7 +459,7 @@ namespace LanroRen
 			}
             hkUndoSystem.BeginGroup("Select All");
 			hkDataStore.Selection.SelectFromScratch(list, null);
-			hkMessagePump.Send((object)this, "SelectionChange");
+			hkMessagePump.Send(this, "SelectionChange");
 			hkUndoSystem.EndGroup("Select All");
             this.Refresh();
 		}
@@ -560,7 +560,6 @@ namespace LanroRen
 			m_arrowLinePen.DashOffset = m_antsOffset*.5f;
 			g.DrawLine(m_arrowLinePen, p, m_lineP2.Value);
 			PointF pF;
-			pF = new PointF();
 			CalculateArrowHead(p, m_lineP2.Value, out pF);
 			if(Math.Abs(pF.X) > 10000000) {
 				return;

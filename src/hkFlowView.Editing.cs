@@ -36,9 +36,7 @@ namespace LanroRen
             }
             if (unwiredSelected)
             {
-                string msg = kMsgUnwired;
-                string cap = kConfirmDel;
-                DialogResult res = MessageBox.Show(this, msg, cap,
+                DialogResult res = MessageBox.Show(this, kMsgUnwired, kConfirmDel,
                     MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
                 if (res == DialogResult.No)
                 {
@@ -216,7 +214,7 @@ namespace LanroRen
 
             // Convert point m_FlowView coords and get the logical coords
             Point coords = this.PointToClient(new Point(e.X, e.Y));
-            float x = (float)coords.X, y = (float)coords.Y;
+            float x = coords.X, y = coords.Y;
             TransformScreenToPoint(ref x, ref y);
 
             // Create the default clip with the new animation
@@ -435,7 +433,7 @@ namespace LanroRen
                 {
                     if (curr.Text == oldChildBaseNode.ItemName)
                     {
-                        oldChild = curr as AssetViewerTreeNode;
+                        oldChild = curr;
                         break;
                     }
                 }

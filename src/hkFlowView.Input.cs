@@ -66,8 +66,7 @@ namespace LanroRen
             }
             else if (hit == HitTestEnum.DragArea)
             {
-                AssetViewerTreeNode hitTreeNode = hitNode;
-                if (!hitTreeNode.CanDisconnect())
+                if (!hitNode.CanDisconnect())
                     m_mouseState.SetState(MouseControlStateEnum.None, hitNode);
                 else if (e.Button == MouseButtons.Left)
                     m_mouseState.SetState(MouseControlStateEnum.DrawingConnectionLine, hitNode);
@@ -307,22 +306,19 @@ namespace LanroRen
                     AssetViewerTreeNode atn = m_selectedNodes[i];
                     if (atn.RefMaker != null)
                     {
-                        if (atn.RefMaker != null)
+                        hkBaseNode bn = atn.RefMaker.QuickDeref(0);
+                        if (bn != null)
                         {
-                            hkBaseNode bn = atn.RefMaker.QuickDeref(0);
-                            if (bn != null)
+                            if (!allSelectedItems.Contains(bn))
                             {
-                                if (!allSelectedItems.Contains(bn))
-                                {
-                                    m_assetViewer.FVSelectionNode = atn;
-                                    m_assetViewer.Selection_AddRef(bn, atn);
-                                    allSelectedItems.Add(bn);
-                                }
-                                else
-                                {
-                                    m_selectedNodes.RemoveAt(i);
-                                    --i;
-                                }
+                                m_assetViewer.FVSelectionNode = atn;
+                                m_assetViewer.Selection_AddRef(bn, atn);
+                                allSelectedItems.Add(bn);
+                            }
+                            else
+                            {
+                                m_selectedNodes.RemoveAt(i);
+                                --i;
                             }
                         }
                     }
@@ -494,8 +490,8 @@ namespace LanroRen
                         {
                             nodesToUpdate.Add(nodeW);
                             NodeInfo ni = nodeW.Tag as NodeInfo;
-                            ni.step.X -= -diffx;
-                            ni.step.Y -= -diffy;
+                            ni.step.X += diffx;
+                            ni.step.Y += diffy;
                         }
                     }
                 }
@@ -870,12 +866,12 @@ namespace LanroRen
 
         protected bool OnGlobalKeyDown(System.Windows.Forms.KeyEventArgs e)
         {
-            if ((int)e.KeyCode == (int)Keys.F && e.Alt == false && e.Control == false && e.Shift == false)
+            if (e.KeyCode == Keys.F && e.Alt == false && e.Control == false && e.Shift == false)
             {
                 startFlowView(StartConfig.RootToParentBehavior);
                 return true;
             }
-            else if ((int)e.KeyCode == (int)Keys.F && e.Alt == false && e.Control == false && e.Shift == true)
+            else if (e.KeyCode == Keys.F && e.Alt == false && e.Control == false && e.Shift == true)
             {
                 startFlowView(StartConfig.RootToSelected);
                 return true;
@@ -888,7 +884,7 @@ namespace LanroRen
 
             //- - - - - -- - - - - - -- - - - - -- - - - - -- - - - - -- - - - - -- - - - - -
 
-            if ((int)e.KeyCode == (int)Keys.Delete)
+            if (e.KeyCode == Keys.Delete)
             {
                 if (m_selectedNodes.Count == 0)
                     return false;
@@ -921,20 +917,20 @@ namespace LanroRen
             }
 
             // zoom extents
-            if ((int)e.KeyCode == (int)Keys.Z && e.Shift == true && e.Alt == false && e.Control == false)
+            if (e.KeyCode == Keys.Z && e.Shift == true && e.Alt == false && e.Control == false)
             {
                 ZoomExtentsAll(true);
                 e.Handled = true;
                 return true;
             }
-            else if ((int)e.KeyCode == (int)Keys.Z && (e.Modifiers & Keys.Alt) != 0)
+            else if (e.KeyCode == Keys.Z && (e.Modifiers & Keys.Alt) != 0)
             {
                 ZoomExtentsSelected(true);
                 e.Handled = true;
                 return true;
             }
             // select all
-            if (((int)e.KeyCode == (int)Keys.A)
+            if ((e.KeyCode == Keys.A)
                 && ((e.Modifiers & Keys.Control) != 0))
             {
                 this.SelectAll();

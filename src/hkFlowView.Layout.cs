@@ -73,23 +73,16 @@ namespace LanroRen {
                 return;
             }
 
-            float lerper = step;
-
-            int visMismatch = 0;
-
             for (int i = 0; i < flatList.Count; i++) {
                 NodeInfo info = flatList[i].Tag as NodeInfo;
-                if (info.sourceHidden != info.targetHidden) {
-                    visMismatch++;
-                }
                 // The final step copies the target exactly, so the animation ends on the layout
                 // position with no lerp rounding.
                 if (step == 1.0f) {
                     info.step.X = info.target.X;
                     info.step.Y = info.target.Y;
                 } else {
-                    info.step.X = DoLerp(info.source.X, info.target.X, lerper);
-                    info.step.Y = DoLerp(info.source.Y, info.target.Y, lerper);
+                    info.step.X = DoLerp(info.source.X, info.target.X, step);
+                    info.step.Y = DoLerp(info.source.Y, info.target.Y, step);
                 }
             }
         }
@@ -119,7 +112,7 @@ namespace LanroRen {
             IntPtr ptrTwo = gTwo.GetHdc();
 
             const int SRCCOPY = 0x00CC0020;
-            int val = (int)BitBlt(ptrTwo, 0, 0, win.ClientRectangle.Width, win.ClientRectangle.Height, ptrOne, 0, 0, SRCCOPY);
+            BitBlt(ptrTwo, 0, 0, win.ClientRectangle.Width, win.ClientRectangle.Height, ptrOne, 0, 0, SRCCOPY);
             ourGraph.ReleaseHdc(ptrOne);
             gTwo.ReleaseHdc(ptrTwo);
 

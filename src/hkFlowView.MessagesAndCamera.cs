@@ -193,8 +193,7 @@ namespace LanroRen
                 AssetViewerTreeNode curParent = flowViewCurrentRoot.GetParentCharacter();
                 // The root must belong to the current character and be its behaviour or lie under
                 // it.
-                bool areNodesConsistent = ( parentCharacter == curParent ) && ((parentBehavior == flowViewCurrentRoot) || parentBehavior.IsParentOf(flowViewCurrentRoot));
-                return areNodesConsistent; 
+                return ( parentCharacter == curParent ) && ((parentBehavior == flowViewCurrentRoot) || parentBehavior.IsParentOf(flowViewCurrentRoot));
 
             } catch {
                 return false;
@@ -837,8 +836,6 @@ namespace LanroRen
 
         private void DoZoomExtents(BBox box)
         {
-            BBox cur = GetCurrentBBox();
-
             boundingBoxToZoom(box, out m_zoom);
             boundingBoxToOffsets(box, m_zoom, out m_offsetX, out m_offsetY);
 

@@ -66,7 +66,6 @@ namespace LanroRen
                                             m_currControlState == ControlState.NodesExpanding) && (ni.sourceHidden !=
                                                                                                     ni.targetHidden);
 
-                    TreeNode parent = nodeList[nodeList.Count - 1];
                     PointF pt = ni.step;
                     float length = ni.NodeLength;
                     float screenX1 = pt.X;
@@ -82,8 +81,6 @@ namespace LanroRen
                     }
                     TransformPointToScreen(screenX1, screenY1, out xScreen, out yScreen);
                     TransformPointToScreen(screenX2, screenY2, out xScreen2, out yScreen2);
-
-                    float yMiddle = (yScreen + yScreen2) / 2;
 
                     if (xScreen2 - xScreen < k_minNodeSize)
                     {
@@ -188,11 +185,9 @@ namespace LanroRen
                     {
                         g.FillRectangle(titleBkBrush, 0, k_buttonBarHeight, Width, k_titleBarHeight);
 
-                        var rt = m_rootNode;
-
                         // The title shows the root node's text at the top left of the bar, just
                         // below the button bar.
-                        g.DrawString(rt.Text, fontReg, titleTextBrush, 0, k_buttonBarHeight);
+                        g.DrawString(m_rootNode.Text, fontReg, titleTextBrush, 0, k_buttonBarHeight);
                     }
                 }
             }
@@ -658,12 +653,8 @@ namespace LanroRen
         /// </summary>
         private void GetScreenSpaceBoundingBox(NodeInfo ni, out float x1, out float y1, out float x2, out float y2)
         {
-            float tmpX1 = ni.step.X;
-            float tmpY1 = ni.step.Y;
-            float tmpX2 = ni.step.X + ni.NodeLength;
-            float tmpY2 = ni.step.Y + m_nodeHeight;
-            TransformPointToScreen(tmpX1, tmpY1, out x1, out y1);
-            TransformPointToScreen(tmpX2, tmpY2, out x2, out y2);
+            TransformPointToScreen(ni.step.X, ni.step.Y, out x1, out y1);
+            TransformPointToScreen(ni.step.X + ni.NodeLength, ni.step.Y + m_nodeHeight, out x2, out y2);
         }
 
         /// <summary>
@@ -780,7 +771,6 @@ namespace LanroRen
                 return (0);
             }
 
-            float w = GetNodeWidth(avtn);
             var ni = GetNodeInfo(avtn);
             if (ni == null)
             {

@@ -248,8 +248,7 @@ namespace LanroRen
             for (int i = 0; i < clips.Count; i++) 
 				blendNode.AddNodeToBlend(clips[i]);  
 
-            AssetViewerTreeNode ret = createScratchTree(blendNode, x, y);
-            return ret;
+            return createScratchTree(blendNode, x, y);
         }
 
 		private void addUnwiredModifierGeneratorFromPrompt(int x, int y)

@@ -709,16 +709,15 @@ namespace LanroRen
             {
                 foreach (AssetViewerTreeNode node in nodeList)
                 {
-                    AssetViewerTreeNode curNode = (AssetViewerTreeNode)node;
                     // Nodes with no RefMaker, or whose node does not implement hkIWireRenderColor,
                     // are skipped.
-                    if (curNode.RefMaker != null)
+                    if (node.RefMaker != null)
                     {
-                        hkBaseNode nodeBase = curNode.RefMaker.QuickDeref();
-                        hkIWireRenderColor tempWRColor = nodeBase as hkIWireRenderColor;
-                        if (tempWRColor != null)
+                        hkBaseNode nodeBase = node.RefMaker.QuickDeref();
+                        hkIWireRenderColor wireRenderColor = nodeBase as hkIWireRenderColor;
+                        if (wireRenderColor != null)
                         {
-                            tempWRColor.WireRenderColorEnabled = false;
+                            wireRenderColor.WireRenderColorEnabled = false;
                         }
                     }
                 }
