@@ -270,9 +270,9 @@ namespace LanroRen
 			}
 		}
 		AssetViewerTreeNode createScratchTree(hkBaseNode baseNode, int x, int y) {
-			float testX, testY;
-			TransformScreenToPoint(x, y, out testX, out testY);
-			return createScratchTreeLogicCoords(baseNode, testX, testY);
+			float logicX, logicY;
+			TransformScreenToPoint(x, y, out logicX, out logicY);
+			return createScratchTreeLogicCoords(baseNode, logicX, logicY);
 		}
 		AssetViewerTreeNode createScratchTreeLogicCoords(hkBaseNode baseNode, float x, float y) {
 			AssetViewerTreeNode rootScratchNode = new AssetViewerTreeNode(baseNode);
@@ -426,17 +426,17 @@ namespace LanroRen
 				}
 			}
 			if(m_flatListCache.Count > 1) {
-				Hashtable hashtable = new Hashtable();
+				Hashtable selectedObjects = new Hashtable();
 				List<hkBaseNode> list = hkDataStore.Selection.Selections.DerefAllToList();
-				foreach(hkBaseNode hkBaseNode in list) {
-					if(!hashtable.Contains(hkBaseNode)) hashtable.Add(hkBaseNode, hkBaseNode);
+				foreach(hkBaseNode selected in list) {
+					if(!selectedObjects.Contains(selected)) selectedObjects.Add(selected, selected);
 				}
 				for(int i = 1; i<m_flatListCache.Count;i++) {
 					List<AssetViewerTreeNode> flatSubList = m_flatListCache[i];
 					foreach(AssetViewerTreeNode curAvTn in flatSubList) {
 						if(curAvTn != null && curAvTn.RefMaker != null) {
 							hkBaseNode node = curAvTn.RefMaker.QuickDeref(0);
-							if(node != null && hashtable.Contains(node) && !m_selectedNodes.Contains(curAvTn)) m_selectedNodes.Add(curAvTn);
+							if(node != null && selectedObjects.Contains(node) && !m_selectedNodes.Contains(curAvTn)) m_selectedNodes.Add(curAvTn);
 						}
 					}
 				}
@@ -508,22 +508,22 @@ namespace LanroRen
 			return false;
 		}
 		private void drawToolTip(Graphics g) {
-			SizeF sizeF = g.MeasureString(m_toolTip.m_text, m_toolTip.m_toolTipTextFont);
+			SizeF textSize = g.MeasureString(m_toolTip.m_text, m_toolTip.m_toolTipTextFont);
 			RectangleF clipBounds = g.ClipBounds;
-			PointF pF = new PointF();
-			pF.X = m_toolTip.m_x;
-			pF.Y = m_toolTip.m_y;
-			int num2 = m_toolTip.m_x + (int)sizeF.Width;
-			if(num2 > clipBounds.Right) {
-				int num3 = num2-(int)clipBounds.Right;
-				pF.X-=num3;
-				if(pF.X < clipBounds.Left) {
-					pF.X+=num3;
+			PointF position = new PointF();
+			position.X = m_toolTip.m_x;
+			position.Y = m_toolTip.m_y;
+			int textRight = m_toolTip.m_x + (int)textSize.Width;
+			if(textRight > clipBounds.Right) {
+				int overflow = textRight-(int)clipBounds.Right;
+				position.X-=overflow;
+				if(position.X < clipBounds.Left) {
+					position.X+=overflow;
 				}
 			}
-            g.FillRectangle(m_toolTip.m_bgBrush, pF.X, pF.Y, sizeF.Width, sizeF.Height);
-			g.DrawRectangle(m_blackPen, pF.X, pF.Y, sizeF.Width, sizeF.Height);
-            g.DrawString(m_toolTip.m_text, m_toolTip.m_toolTipTextFont, m_toolTip.m_textBrush, pF.X, pF.Y);
+            g.FillRectangle(m_toolTip.m_bgBrush, position.X, position.Y, textSize.Width, textSize.Height);
+			g.DrawRectangle(m_blackPen, position.X, position.Y, textSize.Width, textSize.Height);
+            g.DrawString(m_toolTip.m_text, m_toolTip.m_toolTipTextFont, m_toolTip.m_textBrush, position.X, position.Y);
 		}
 		private void drawSelectionRect(Graphics g, Pen pen, Point p1, Point p2) {
 			Point[] points = new Point[] {
@@ -544,28 +544,28 @@ namespace LanroRen
 			AssetViewerTreeNode curAvTn = m_selectedNodes[0];
 			NodeInfo nodeInfo = curAvTn.Tag as NodeInfo;
 			float pX, pY;
-			float num = nodeInfo.step.X;
-			float num2 = nodeInfo.step.Y;			
+			float nodeX = nodeInfo.step.X;
+			float nodeY = nodeInfo.step.Y;			
 			if(m_layout == FlowLayout.LeftRight) {
-				TransformPointToScreen(num, (num2+m_nodeHeight/2), out pX, out pY);
+				TransformPointToScreen(nodeX, (nodeY+m_nodeHeight/2), out pX, out pY);
 			} else if(m_layout == FlowLayout.RightLeft) {
-				TransformPointToScreen(num+GetNodeWidth(curAvTn), (num2+m_nodeHeight/2), out pX, out pY);
+				TransformPointToScreen(nodeX+GetNodeWidth(curAvTn), (nodeY+m_nodeHeight/2), out pX, out pY);
 			} else if(m_layout == FlowLayout.TopBottom) {
-				TransformPointToScreen(num+GetNodeWidth(curAvTn)/2f, (num2+m_nodeHeight), out pX, out pY);
+				TransformPointToScreen(nodeX+GetNodeWidth(curAvTn)/2f, (nodeY+m_nodeHeight), out pX, out pY);
 			} else {
-				TransformPointToScreen(num+GetNodeWidth(curAvTn)/2f, (num2), out pX, out pY);
+				TransformPointToScreen(nodeX+GetNodeWidth(curAvTn)/2f, (nodeY), out pX, out pY);
 			}
 			PointF p = new PointF(pX, pY);
 			m_arrowLinePen.DashStyle = System.Drawing.Drawing2D.DashStyle.Dash;
 			m_arrowLinePen.DashOffset = m_antsOffset*.5f;
 			g.DrawLine(m_arrowLinePen, p, m_lineP2.Value);
-			PointF pF;
-			CalculateArrowHead(p, m_lineP2.Value, out pF);
-			if(Math.Abs(pF.X) > 10000000) {
+			PointF arrowHead;
+			CalculateArrowHead(p, m_lineP2.Value, out arrowHead);
+			if(Math.Abs(arrowHead.X) > 10000000) {
 				return;
 			}
 			m_arrowHeadPen.EndCap = System.Drawing.Drawing2D.LineCap.ArrowAnchor;
-			g.DrawLine(m_arrowHeadPen, m_lineP2.Value, pF);
+			g.DrawLine(m_arrowHeadPen, m_lineP2.Value, arrowHead);
 		}
     }
 }

@@ -27,9 +27,9 @@ namespace LanroRen
             // is the root of its own unattached tree.
             if (nodeToBeDeleted == m_selectedNodes[0])
             {
-                AssetViewerTreeNode fullyQualifiedNode = getFVRootNode(m_selectedNodes[0]);
-                if (fullyQualifiedNode != m_rootNode 
-                    && (fullyQualifiedNode == m_selectedNodes[0]))
+                AssetViewerTreeNode treeRoot = getFVRootNode(m_selectedNodes[0]);
+                if (treeRoot != m_rootNode 
+                    && (treeRoot == m_selectedNodes[0]))
                 {
                     unwiredSelected = true;
                 }
@@ -495,7 +495,7 @@ namespace LanroRen
 
         private void connectToCustomNode(hkBaseNode parentBaseNode, 
             AssetViewerTreeNode parentNode, hkBaseNode childBaseNode, 
-            AssetViewerTreeNode chiNode, int idx)
+            AssetViewerTreeNode childNode, int idx)
         {
             // cast types
             hkUndoSystem.BeginGroup(kAddNodeToCustom);
@@ -672,12 +672,12 @@ namespace LanroRen
         {
             try
             {
-                AssetViewerTreeNode prNode = getFVRootNode(node);
-                hkBaseNode child = prNode.RefMaker.QuickDeref(0);
+                AssetViewerTreeNode treeRoot = getFVRootNode(node);
+                hkBaseNode child = treeRoot.RefMaker.QuickDeref(0);
 
                 // You can never delete the actual root node or state machines that are
                 // not current the root
-                return (prNode != m_rootNode) && (prNode == node) 
+                return (treeRoot != m_rootNode) && (treeRoot == node) 
                     && (child.ClassType != hkClassEnum.hkbStateMachine);
             }
             catch

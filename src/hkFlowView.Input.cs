@@ -18,18 +18,18 @@ namespace LanroRen
             {
                 if (behavior.IsInTransitionCLI)
                 {
-                    int i2 = behavior.GetActiveTransitionIdx();
-                    if (i2 > -1 && i2 < behavior.Transitions.RefCount)
+                    int transitionIdx = behavior.GetActiveTransitionIdx();
+                    if (transitionIdx > -1 && transitionIdx < behavior.Transitions.RefCount)
                     {
-                        m_allActiveItems[behavior] = behavior.Transitions.Deref(i2);
+                        m_allActiveItems[behavior] = behavior.Transitions.Deref(transitionIdx);
                     }
                 }
                 else if (behavior.ActiveStateIdxCLI != -1)
                 {
-                    int i = behavior.GetActiveStateIdx();
-                    if (i != -1 && i < behavior.States.RefCount)
+                    int stateIdx = behavior.GetActiveStateIdx();
+                    if (stateIdx != -1 && stateIdx < behavior.States.RefCount)
                     {
-                        m_allActiveItems[behavior] = behavior.States.Deref(i);
+                        m_allActiveItems[behavior] = behavior.States.Deref(stateIdx);
                     }
                 }
             }
@@ -480,11 +480,11 @@ namespace LanroRen
             foreach (AssetViewerTreeNode clickedNode in nodesList)
             {
                 AssetViewerTreeNode rootNode = this.getFVRootNode(clickedNode);
-                List<AssetViewerTreeNode> rootNodeIndices =
+                List<AssetViewerTreeNode> rootFlatList =
                     this.findInFlatListCache(rootNode);
-                if (rootNodeIndices != null)
+                if (rootFlatList != null)
                 {
-                    foreach (AssetViewerTreeNode nodeW in rootNodeIndices)
+                    foreach (AssetViewerTreeNode nodeW in rootFlatList)
                     {
                         if (!nodesToUpdate.Contains(nodeW))
                         {
@@ -731,13 +731,13 @@ namespace LanroRen
             if (childAvNode == null || childAvNode.Parent == null)
                 return;
 
-            AssetViewerTreeNode parResultBuf = childAvNode.Parent;
+            AssetViewerTreeNode parentNode = childAvNode.Parent;
             hkBaseNode bnChild = childAvNode.RefMaker.QuickDeref(0);
 
-            if (parResultBuf.CanDisconnectChildren())
+            if (parentNode.CanDisconnectChildren())
             {
                 hkUndoSystem.BeginGroup(kDetachChildFromParent);
-                this.detachChildBaseNodeFromParentBaseNode(parResultBuf.RefMaker.QuickDeref(0), bnChild);
+                this.detachChildBaseNodeFromParentBaseNode(parentNode.RefMaker.QuickDeref(0), bnChild);
                 // by default, the newx and newy used in this function are nullable -- so on the call side, we expand the new tree's position from the old one ...
                 // hence, the first branch is on the new tree from "disconnect menu" being disconnected and expanded..., second is when it's already parentless and due for renovation
                 if (newX != null && newY != null)
@@ -799,8 +799,8 @@ namespace LanroRen
             {
                 if (clickedOnNode.Parent != null)
                 {
-                    AssetViewerTreeNode parResultBuf = clickedOnNode.Parent;
-                    if (parResultBuf.CanDisconnectChildren())
+                    AssetViewerTreeNode parentNode = clickedOnNode.Parent;
+                    if (parentNode.CanDisconnectChildren())
                     {
                         this.detachChildTree(clickedOnNode, null, null);
                     }

@@ -98,26 +98,26 @@ namespace LanroRen {
             this.Refresh();
         }
 
-        private void timer1_Tick(object sender, EventArgs e) {
+        private void animationTimer_Tick(object sender, EventArgs e) {
             Refresh();
         }
 
         private Bitmap CaptureWindowToBitmap(Control win) {
-            Graphics ourGraph = this.CreateGraphics();
+            Graphics windowGraphics = this.CreateGraphics();
 
-            Bitmap bmp = new Bitmap(win.Size.Width, win.Size.Height, ourGraph);
-            Graphics gTwo = Graphics.FromImage(bmp);
+            Bitmap bmp = new Bitmap(win.Size.Width, win.Size.Height, windowGraphics);
+            Graphics bitmapGraphics = Graphics.FromImage(bmp);
 
-            IntPtr ptrOne = ourGraph.GetHdc();
-            IntPtr ptrTwo = gTwo.GetHdc();
+            IntPtr windowDC = windowGraphics.GetHdc();
+            IntPtr bitmapDC = bitmapGraphics.GetHdc();
 
             const int SRCCOPY = 0x00CC0020;
-            BitBlt(ptrTwo, 0, 0, win.ClientRectangle.Width, win.ClientRectangle.Height, ptrOne, 0, 0, SRCCOPY);
-            ourGraph.ReleaseHdc(ptrOne);
-            gTwo.ReleaseHdc(ptrTwo);
+            BitBlt(bitmapDC, 0, 0, win.ClientRectangle.Width, win.ClientRectangle.Height, windowDC, 0, 0, SRCCOPY);
+            windowGraphics.ReleaseHdc(windowDC);
+            bitmapGraphics.ReleaseHdc(bitmapDC);
 
-            ourGraph.Dispose();
-            gTwo.Dispose();
+            windowGraphics.Dispose();
+            bitmapGraphics.Dispose();
 
             return bmp;
         }

@@ -133,7 +133,7 @@ namespace LanroRen
             hkUndoSystem.Enable( d );
         }
 
-        private void reInitCharacterMontor()
+        private void reInitCharacterMonitor()
         {
             if (hkUndoSystem.DoingUndo) {
                 return;
@@ -683,7 +683,7 @@ namespace LanroRen
             }
         }
 
-        protected bool selectedNodesVisibiltyTest()
+        protected bool selectedNodesVisibilityTest()
         {
             // A control with no size counts as all visible, so nothing pans or zooms before
             // layout.

@@ -14,7 +14,7 @@ namespace LanroRen
 		public PointF NodeSize = new PointF();
 		public float NodeLength = 30;
 		public float ChildrenHeight = 30;
-		// relative positions of the node's endpoint, endpoint control point, and parent's endpoint. 
+		// The node's position where an expand or collapse animation starts, where it is drawn now, and where the animation ends.
 		public PointF source, step, target;
 		public bool flip;
         public bool sourceHidden;

@@ -325,26 +325,26 @@ namespace LanroRen
             hkUndoSystem.BeginGroup("Add Generator Node Scratch Tree");
 
             hkRefFile       file    = GetFileFromRootNode();
-            hkSelectObjectsForm addModifierForm = new hkSelectObjectsForm("Select Node", false, false, true, hkClassEnum.ClipGenerator, file);
+            hkSelectObjectsForm addGeneratorForm = new hkSelectObjectsForm("Select Node", false, false, true, hkClassEnum.ClipGenerator, file);
 
             List<hkIRefFileItem> customGenerators = file.LooselyEnumItems(typeof(hkIGeneratorCLI), "");
             // Custom generators are sorted before being appended, so they appear in a stable order
             // after the built-in targets.
             customGenerators.Sort(new hkIRefFileItemComparer());
-            hkSelectObjectsForm.AppendList(addModifierForm.TargetList, customGenerators);
+            hkSelectObjectsForm.AppendList(addGeneratorForm.TargetList, customGenerators);
  
             // Check for circular dependencies that may occur if we are adding to the middle of the tree. 
-            addModifierForm.IgnoreList = hkSelectObjectsForm.GetCircularDependencies(m_rootNode.RefMaker.QuickDeref(0), addModifierForm.TargetList);
+            addGeneratorForm.IgnoreList = hkSelectObjectsForm.GetCircularDependencies(m_rootNode.RefMaker.QuickDeref(0), addGeneratorForm.TargetList);
 
-            if (addModifierForm.ShowDialog() == DialogResult.OK &&
-                addModifierForm.NewSelectionTargets.Count > 0 &&
-                addModifierForm.NewSelectionTargets[0] != null && 
-                addModifierForm.NewSelectionTargets[0].OwnerObj is hkBaseNode)
+            if (addGeneratorForm.ShowDialog() == DialogResult.OK &&
+                addGeneratorForm.NewSelectionTargets.Count > 0 &&
+                addGeneratorForm.NewSelectionTargets[0] != null && 
+                addGeneratorForm.NewSelectionTargets[0].OwnerObj is hkBaseNode)
             {
                 
-                createScratchTree(addModifierForm.NewSelectionTargets[0].OwnerObj as hkBaseNode, x, y);
+                createScratchTree(addGeneratorForm.NewSelectionTargets[0].OwnerObj as hkBaseNode, x, y);
             }
-            addModifierForm.Dispose();
+            addGeneratorForm.Dispose();
             hkUndoSystem.EndGroup("Add Generator Node Scratch Tree");
         }
 

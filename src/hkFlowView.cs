@@ -244,7 +244,7 @@ namespace LanroRen
             // The animation timer ticks every 14 ms. The marching-ants timer below ticks every 50
             // ms.
             m_animationTimer.Interval = 14;
-            m_animationTimer.Tick += new System.EventHandler(this.timer1_Tick);
+            m_animationTimer.Tick += new System.EventHandler(this.animationTimer_Tick);
         
             m_antsTimer.Interval = 50;
 		    m_antsTimer.Tick += new System.EventHandler(this.antsTimer_Tick);
@@ -258,15 +258,15 @@ namespace LanroRen
 
 
             // create the zoom cursor
-            Bitmap bitmap1 = imageList1.Images["zoomCursor"] as Bitmap;
-            Graphics g = System.Drawing.Graphics.FromImage(bitmap1);
+            Bitmap cursorBitmap = imageList1.Images["zoomCursor"] as Bitmap;
+            Graphics g = System.Drawing.Graphics.FromImage(cursorBitmap);
             // The top-left pixel's colour is made transparent throughout the cursor image.
-            bitmap1.MakeTransparent(bitmap1.GetPixel(0, 0));
-            IntPtr ico = bitmap1.GetHicon();
+            cursorBitmap.MakeTransparent(cursorBitmap.GetPixel(0, 0));
+            IntPtr ico = cursorBitmap.GetHicon();
             kZoomCursor = new Cursor(ico);
             // GetHicon returns a separate icon handle, so the bitmap can be disposed once the
             // cursor has been made.
-            bitmap1.Dispose();
+            cursorBitmap.Dispose();
             g.Dispose();
         }
 
@@ -345,7 +345,7 @@ namespace LanroRen
                 // Attached before initializeFlowView, which lays out, selects and zooms the tree.
                 hkLayoutManager.Attach(this);
                 initializeFlowView();
-                reInitCharacterMontor();
+                reInitCharacterMonitor();
             }
             else
             {
