@@ -5,7 +5,6 @@ namespace LanroRen
 	using System.Windows.Forms;  
 
     using Havok;
-    using Color = Havok.hkColor; 
 
    
 

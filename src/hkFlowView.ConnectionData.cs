@@ -6,7 +6,6 @@ namespace LanroRen
 
 
 
-    using Color = Havok.hkColor; 
 
     /// <summary>
     /// Describes a link from a child node to its parent. Note that the constructor takes the child

@@ -4,7 +4,6 @@ namespace LanroRen
 	using System.Drawing.Drawing2D; 
 	using System.Windows.Forms;  
 
-    using Color = Havok.hkColor; 
    
 
 	/// <summary>

@@ -378,7 +378,6 @@ namespace CharacterToolsDllNative
 namespace Havok
 {
     // The scripting classes that a custom node's socket properties are typed with.
-    public class hkColor { }
     public class hkbBindable { }
     public class hkbGenerator : hkbBindable { }
     public class hkbRegisteredGenerator : hkbGenerator { }
