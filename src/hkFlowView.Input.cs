@@ -133,10 +133,10 @@ namespace LanroRen
                     // is this node linked to another node?
                     if (hitNode.classType == (hkClassEnum)CharacterToolsDllNative.hkClassEnum.HKCT_QualifiedState)
                     {
-                        AssetViewerTreeNode avb = hitNode.GetChildBehavior();
-                        if (avb != null)
+                        AssetViewerTreeNode childBehavior = hitNode.GetChildBehavior();
+                        if (childBehavior != null)
                         {
-                            selectNode(avb);
+                            selectNode(childBehavior);
                             startFlowView(StartConfig.RootToSelected);
                         }
                     }
@@ -468,12 +468,12 @@ namespace LanroRen
 
         private void moveSubTree(System.Windows.Forms.MouseEventArgs e, ref List<AssetViewerTreeNode> nodesList) 
         {
-            float xx, yy;
-            TransformScreenToPoint(e.X, e.Y, out xx, out yy);
+            float x, y;
+            TransformScreenToPoint(e.X, e.Y, out x, out y);
             float prevx, prevy;
             TransformScreenToPoint(m_lastMouseX, m_lastMouseY, out prevx, out prevy);
-            float diffx = xx - prevx;
-            float diffy = yy - prevy;
+            float diffx = x - prevx;
+            float diffy = y - prevy;
 
             // apply change
             List<AssetViewerTreeNode> nodesToUpdate = new List<AssetViewerTreeNode>();
@@ -484,12 +484,12 @@ namespace LanroRen
                     this.findInFlatListCache(rootNode);
                 if (rootFlatList != null)
                 {
-                    foreach (AssetViewerTreeNode nodeW in rootFlatList)
+                    foreach (AssetViewerTreeNode flatNode in rootFlatList)
                     {
-                        if (!nodesToUpdate.Contains(nodeW))
+                        if (!nodesToUpdate.Contains(flatNode))
                         {
-                            nodesToUpdate.Add(nodeW);
-                            NodeInfo ni = nodeW.Tag as NodeInfo;
+                            nodesToUpdate.Add(flatNode);
+                            NodeInfo ni = flatNode.Tag as NodeInfo;
                             ni.step.X += diffx;
                             ni.step.Y += diffy;
                         }
@@ -509,10 +509,10 @@ namespace LanroRen
             if ((m_mouseState.GetState() != MouseControlStateEnum.HitPlusMinus) && // make sure click is not by pluse/minus box
                 (hitTreeNode.classType == (hkClassEnum)CharacterToolsDllNative.hkClassEnum.HKCT_QualifiedState))
             {
-                AssetViewerTreeNode avb = hitTreeNode.GetChildBehavior();
-                if (avb != null)
+                AssetViewerTreeNode childBehavior = hitTreeNode.GetChildBehavior();
+                if (childBehavior != null)
                 {
-                    selectNode(avb);
+                    selectNode(childBehavior);
                     startFlowView(StartConfig.RootToSelected);
                     m_mouseState.SetState(MouseControlStateEnum.None, null);
                     return;
@@ -555,22 +555,22 @@ namespace LanroRen
             float wy2;
             TransformScreenToPoint(p2.X, p2.Y, out wx2, out wy2);
 
-            float a, b;
+            float rectX, rectY;
             // check for max and min (or min and max)
-            a = ((wx1 < wx2) ? wx1 : wx2);
-            b = ((wy1 < wy2) ? wy1 : wy2);
+            rectX = ((wx1 < wx2) ? wx1 : wx2);
+            rectY = ((wy1 < wy2) ? wy1 : wy2);
 
             // calculate deltas
-            float sdy = Math.Abs(wy2 - wy1);
-            float sdx = Math.Abs(wx2 - wx1);
+            float rectHeight = Math.Abs(wy2 - wy1);
+            float rectWidth = Math.Abs(wx2 - wx1);
 
 
             // import the node's position and width
             NodeInfo info = tn.Tag as NodeInfo;
             PointF pos = info.step;
-            float nwh = GetNodeWidth(tn);
+            float nodeWidth = GetNodeWidth(tn);
 
-            if (RectsIntersect(pos.X, pos.Y, nwh, m_nodeHeight, a, b, sdx, sdy))
+            if (RectsIntersect(pos.X, pos.Y, nodeWidth, m_nodeHeight, rectX, rectY, rectWidth, rectHeight))
             {
                 return true;
             }
@@ -673,12 +673,12 @@ namespace LanroRen
 
         private void OnConnectCtxtMenu(Object sender, EventArgs e)
         {
-            MenuItem mit = sender as MenuItem;
-            int idx = (int)mit.Tag;
-            Menu m = mit.Parent;
-            hkConnectionData hcd = m.Tag as hkConnectionData;
-            AssetViewerTreeNode avParentNode = hcd.m_parentNode;
-            AssetViewerTreeNode avChildNode = hcd.m_childNode;
+            MenuItem menuItem = sender as MenuItem;
+            int idx = (int)menuItem.Tag;
+            Menu menu = menuItem.Parent;
+            hkConnectionData connection = menu.Tag as hkConnectionData;
+            AssetViewerTreeNode avParentNode = connection.m_parentNode;
+            AssetViewerTreeNode avChildNode = connection.m_childNode;
             
             hkUndoSystem.BeginGroup(kReparentChild);
             m_assetViewer.GetCurrentTreeView().BeginUpdate();

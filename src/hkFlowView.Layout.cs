@@ -318,10 +318,10 @@ namespace LanroRen {
             }
 
             string s = avtn.GetNodeTextWithoutDescription();
-            SizeF f1 = m_dummyGraphics.MeasureString(s, k_standardFont);
+            SizeF textSize = m_dummyGraphics.MeasureString(s, k_standardFont);
             // The title bar height is added to the text width. The result is clamped to
             // s_minNodeWidth so short names still fit the node's controls.
-            float nodeWidth = f1.Width + k_titleBarHeight;
+            float nodeWidth = textSize.Width + k_titleBarHeight;
             if (nodeWidth < s_minNodeWidth) {
                 nodeWidth = s_minNodeWidth;
             }
@@ -382,7 +382,7 @@ namespace LanroRen {
                 return ret;
             } else {
                 // Lay out the children first
-                float childVSpacing = currentY;
+                float childSpanStart = currentY;
 
                 float firstChildY = 0;
                 float lastChildY = 0;
@@ -396,7 +396,7 @@ namespace LanroRen {
                     }
                 }
 
-                float childVSpacing2 = currentY;
+                float childSpanEnd = currentY;
 
                 // ChildrenHeight is read later by ComputeHorizontalPositions to widen the gap
                 // before tall child sets.
@@ -405,7 +405,7 @@ namespace LanroRen {
                 // A parent turns sideways when flipping is forced, or when flipping is allowed and
                 // its children's span is longer than its own width. A flipped node's height
                 // becomes its width, so it can run along its children.
-                if ((forceFlip == true) || (allowFlip && ((childVSpacing2 - childVSpacing) > x))) {
+                if ((forceFlip == true) || (allowFlip && ((childSpanEnd - childSpanStart) > x))) {
                     info.flip = true;
                     y = x;
                 } else {
@@ -546,19 +546,18 @@ namespace LanroRen {
             List<AssetViewerTreeNode> children = GetImmediateChildrenToDisplay(tn, false);
 
             foreach (AssetViewerTreeNode child in children) {
-                BBox r2;
-                r2 = ComputeChildBoundingBoxes(child, storeResults);
-                if (r2.X1 < box.X1) {
-                    box.X1 = r2.X1;
+                BBox childBox = ComputeChildBoundingBoxes(child, storeResults);
+                if (childBox.X1 < box.X1) {
+                    box.X1 = childBox.X1;
                 }
-                if (r2.X2 > box.X2) {
-                    box.X2 = r2.X2;
+                if (childBox.X2 > box.X2) {
+                    box.X2 = childBox.X2;
                 }
-                if (r2.Y1 < box.Y1) {
-                    box.Y1 = r2.Y1;
+                if (childBox.Y1 < box.Y1) {
+                    box.Y1 = childBox.Y1;
                 }
-                if (r2.Y2 > box.Y2) {
-                    box.Y2 = r2.Y2;
+                if (childBox.Y2 > box.Y2) {
+                    box.Y2 = childBox.Y2;
                 }
             }
 

@@ -611,10 +611,10 @@ namespace LanroRen
                 // on each channel, clamped at 0. Shadows always stay flat.
                 if (radius > 1.5 && fillColor != m_nodeShadowBrush)
                 {
-                    int r = fillColor.Color.R > 40 ? fillColor.Color.R - 40 : 0;
-                    int g1 = fillColor.Color.G > 40 ? fillColor.Color.G - 40 : 0;
-                    int b = fillColor.Color.B > 40 ? fillColor.Color.B - 40 : 0;
-                    var darkerFillColor = Color.FromArgb(fillColor.Color.A, r, g1, b);
+                    int red = fillColor.Color.R > 40 ? fillColor.Color.R - 40 : 0;
+                    int green = fillColor.Color.G > 40 ? fillColor.Color.G - 40 : 0;
+                    int blue = fillColor.Color.B > 40 ? fillColor.Color.B - 40 : 0;
+                    var darkerFillColor = Color.FromArgb(fillColor.Color.A, red, green, blue);
                     var gradient = new LinearGradientBrush(new RectangleF(x, y, width, height), fillColor.Color, darkerFillColor, 90);
                     g.FillPath(gradient, myPath);
                     gradient.Dispose();

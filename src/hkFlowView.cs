@@ -259,7 +259,6 @@ namespace LanroRen
 
             // create the zoom cursor
             Bitmap cursorBitmap = imageList1.Images["zoomCursor"] as Bitmap;
-            Graphics g = System.Drawing.Graphics.FromImage(cursorBitmap);
             // The top-left pixel's colour is made transparent throughout the cursor image.
             cursorBitmap.MakeTransparent(cursorBitmap.GetPixel(0, 0));
             IntPtr ico = cursorBitmap.GetHicon();
@@ -267,7 +266,6 @@ namespace LanroRen
             // GetHicon returns a separate icon handle, so the bitmap can be disposed once the
             // cursor has been made.
             cursorBitmap.Dispose();
-            g.Dispose();
         }
 
         protected bool startFlowView(StartConfig startConfig)
