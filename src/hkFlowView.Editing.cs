@@ -463,8 +463,8 @@ namespace LanroRen
             hkModifierGenerator modGen = parentBaseNode as hkModifierGenerator;
 
             // Get child nodes of the modifier gen
-            AssetViewerTreeNode generatorTreeNode = null;
-            AssetViewerTreeNode modifierTreeNode = null;
+            AssetViewerTreeNode generatorTreeNode;
+            AssetViewerTreeNode modifierTreeNode;
             getModGenTreeNodes(modGen, parentNode, out modifierTreeNode, 
                 out generatorTreeNode);
 
@@ -650,8 +650,7 @@ namespace LanroRen
                             // so this object may have multiple children...
                             try
                             {
-                                AssetViewerTreeNode pNode = node.Parent;
-                                hkBaseNode parent = pNode.RefMaker.QuickDeref(0);
+                                hkBaseNode parent = node.Parent.RefMaker.QuickDeref(0);
                                 hkDataStore.RemoveThisUse(child, parent);
                             }
                             catch (Exception)

@@ -480,7 +480,6 @@ namespace LanroRen {
             float ourWidth = info.flip ? m_nodeHeight : GetNodeWidth(tn);
             float spacing = s_horizSpacing;
             if (tall) {
-                ourWidth = info.flip ? m_nodeHeight : GetNodeWidth(tn);
                 spacing = s_vertSpacingTB;
             }
 

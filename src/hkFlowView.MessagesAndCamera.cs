@@ -465,14 +465,14 @@ namespace LanroRen
                                          float yScreen2,
                                          bool vertical)
         {
-            bool roundedCorners = avtn.classType == hkClassEnum.hkbCharacter;
-            // Characters get no drag region, so roundedCorners is always false below.
-            if (roundedCorners)
+            bool isCharacter = avtn.classType == hkClassEnum.hkbCharacter;
+            // Characters get no drag region, so isCharacter is always false below.
+            if (isCharacter)
             {
                 return;
             }
 
-            SolidBrush WhiteBrush = new SolidBrush(Color.FromArgb(255, 255, 255));
+            SolidBrush whiteBrush = new SolidBrush(Color.FromArgb(255, 255, 255));
 
             float width = xScreen2 - xScreen - 1;
             float height = yScreen2 - yScreen - 1;
@@ -480,14 +480,14 @@ namespace LanroRen
 
             switch (GetNodeOrientation(m_layout, vertical))
             {
-            case NodeOrientation.RightToLeft: drawRoundRect(g, WhiteBrush, m_blackPen, roundedCorners, xScreen, yScreen, width, height, false, true,  false, false); break;
-            case NodeOrientation.TopToBottom: drawRoundRect(g, WhiteBrush, m_blackPen, roundedCorners, xScreen, yScreen, width, height, false, false, true,  false); break;
-            case NodeOrientation.BottomToTop: drawRoundRect(g, WhiteBrush, m_blackPen, roundedCorners, xScreen, yScreen, width, height, false, false, false, true ); break;
+            case NodeOrientation.RightToLeft: drawRoundRect(g, whiteBrush, m_blackPen, isCharacter, xScreen, yScreen, width, height, false, true,  false, false); break;
+            case NodeOrientation.TopToBottom: drawRoundRect(g, whiteBrush, m_blackPen, isCharacter, xScreen, yScreen, width, height, false, false, true,  false); break;
+            case NodeOrientation.BottomToTop: drawRoundRect(g, whiteBrush, m_blackPen, isCharacter, xScreen, yScreen, width, height, false, false, false, true ); break;
             case NodeOrientation.LeftToRight:
-            default: drawRoundRect(g, WhiteBrush, m_blackPen, roundedCorners, xScreen, yScreen, width, height, true,  false, false, false); break;
+            default: drawRoundRect(g, whiteBrush, m_blackPen, isCharacter, xScreen, yScreen, width, height, true,  false, false, false); break;
             }
 
-            WhiteBrush.Dispose();
+            whiteBrush.Dispose();
         }
 
         private void getTileIconPosition(bool vertical, float x1, float y1, float x2, float y2, out float x, out float y, bool screenSpace)
@@ -715,7 +715,6 @@ namespace LanroRen
             PointF real = box.Center();
             // Pans so the box centre lands on the current view centre. The zoom is left unchanged.
             float newX = -(real.X - cur.Center().X) + m_offsetX;
-            real = box.Center();
             float newY = -(real.Y - cur.Center().Y) + m_offsetY;
 
             DateTime start = DateTime.Now;

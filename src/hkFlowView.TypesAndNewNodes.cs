@@ -239,8 +239,7 @@ namespace LanroRen
         /// </summary>
         protected AssetViewerTreeNode addBlendWithClips(int x, int y, List<hkClip> clips)
         {
-            hkBlend blendNode =  hkDataStore.CreateObject(typeof(hkBlend), GetFileFromRootNode(), 50
-                ) as hkBlend;
+            hkBlend blendNode = hkDataStore.CreateObject(typeof(hkBlend), GetFileFromRootNode(), 50) as hkBlend;
             // Parent references are cleared so the blend stands alone as a scratch tree instead of
             // hanging under an existing parent.
             blendNode.ParentNodes.ClearRefs();  // overwriting parent blend node, so we need that scrath tree, so to speak.
