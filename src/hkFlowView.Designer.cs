@@ -354,10 +354,12 @@ namespace LanroRen
 		}
 		private List<AssetViewerTreeNode> generateFlatListEntry(AssetViewerTreeNode treeRoot, bool modifyCache, bool undoable) {
 			List<AssetViewerTreeNode> list;
+			int index = 0;
 			if(modifyCache) {
 				list = findInFlatListCache(treeRoot);
 				if(list == null) return null;
 				if(!undoable) hkUndoSystem.Disable();
+				index = m_flatListCache.IndexOf(list);
 				m_flatListCache.Remove(list);
 				if(!undoable) hkUndoSystem.Enable();
 			}
@@ -366,7 +368,7 @@ namespace LanroRen
 			buildListFromTree(treeRoot, flatList);
 			if(modifyCache) {
 				if(!undoable) hkUndoSystem.Disable();
-				m_flatListCache.Add(flatList);
+				m_flatListCache.Insert(index, flatList);
 				if(!undoable) hkUndoSystem.Enable();
 			}
 			return flatList;

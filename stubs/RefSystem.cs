@@ -182,6 +182,8 @@ namespace LanroRen
         public int Count { get { return m_items.Count; } }
         public T this[int i] { get { return m_items[i]; } set { m_items[i] = value; } }
         public void Add(T item) { m_items.Add(item); }
+        public void Insert(int index, T item) { m_items.Insert(index, item); }
+        public int IndexOf(T item) { return m_items.IndexOf(item); }
         public bool Remove(T item) { return m_items.Remove(item); }
         public void Clear() { m_items.Clear(); }
         public IEnumerator<T> GetEnumerator() { return m_items.GetEnumerator(); }

@@ -46,6 +46,15 @@ namespace FlowViewTests
         }
 
         [Fact]
+        public void Wiring_into_the_tree_keeps_an_unwired_tree_in_view_when_the_selection_changes()
+        {
+            Unwire(Project.Blend);
+            Wire(Node("LeanModGen"), Node("Standing"));
+            SelectInHost(Node("Standing"));
+            Assert.NotNull(FlowNode(Project.Blend));
+        }
+
+        [Fact]
         public void Wiring_onto_a_blend_appends_and_leaves_the_old_parent()
         {
             Wire(Node("LeanModGen"), Node("MoveBlend"));
